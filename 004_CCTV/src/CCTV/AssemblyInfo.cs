@@ -1,0 +1,5 @@
+namespace CCTV {
+    internal static class AssemblyInfo {
+        internal const string VERSION_STRING = "13.0.1.431";
+    }
+}

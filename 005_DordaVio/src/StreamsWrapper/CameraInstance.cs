@@ -1,0 +1,9 @@
+namespace DordaVio.StreamsWrapper
+{
+    /// <summary>
+    /// Empty class with no members.
+    /// </summary>
+    class CameraInstance
+    {
+    }
+}
