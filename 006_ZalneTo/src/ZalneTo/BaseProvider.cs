@@ -19,7 +19,8 @@ namespace ZalneTo
             TerminateEvent = terminateEvent;
         }
         /// <summary>
-        /// Implementations set TerminateEvent before closing, which lets blocked reads wake up.
+        /// Closes the source. The terminate event belongs to the loader, which sets it to wake
+        /// blocked reads.
         /// </summary>
         public abstract void Dispose();
         public void SetTerminateEvent(EventWaitHandle terminateEvent)

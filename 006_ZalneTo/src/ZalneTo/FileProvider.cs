@@ -26,10 +26,6 @@ namespace ZalneTo
         {
             LogSender._Log(String.Format("I FILE2902 CFILEProvider.~dtor() called for instance {0}", GetHashCode()));
 
-            // Signals the termination event before closing so that a Feed blocked in WaitAny
-            // returns. This throws if the event is null, as it is for clones.
-            TerminateEvent.Set();
-
             Close();
         }
 

@@ -67,9 +67,6 @@ namespace ZalneTo
         public override void Dispose()
         {
             LogSender._Log("I HTTP2902 HttpsProtoProvider::~dtor() called for instance {0}", GetHashCode());
-            // Signals terminate first so any Feed waiting in WaitAny returns before the stream is
-            // closed under it.
-            TerminateEvent.Set();
             Close();
 
             if (_tcpClient != null)
@@ -287,8 +284,8 @@ namespace ZalneTo
 
         public override object Clone()
         {
-            // The clone reuses this terminate event, which Dispose sets; the loader replaces it
-            // through SetTerminateEvent after cloning.
+            // The clone reuses this terminate event; the loader replaces it through
+            // SetTerminateEvent after cloning.
             return new HttpsProtoProvider(Uri, _token + ":" + _uid, TerminateEvent);
         }
 

@@ -101,17 +101,19 @@ namespace ZalneTo
 
 	        if (liveUri.StartsWith("rtsp://", StringComparison.OrdinalIgnoreCase))
 	        {
-		        provider = new DummyProvider(liveUri);
+		        provider = new DummyProvider(liveUri, null);
 		        demuxer = new RtspDemuxer(provider);
 	        }
 	        else
 	        {
 		        if (liveUri.StartsWith("http://"))
-			        provider = new HttpProvider(liveUri);
+			        provider = new HttpProvider(liveUri, null);
+		        else if (liveUri.StartsWith("https://"))
+			        provider = new HttpsProtoProvider(liveUri, null);
 		        else if (liveUri.StartsWith("tcp://"))
 			        provider = new TcpProvider(liveUri, null);
 		        else
-			        provider = new FileProvider(liveUri);
+			        provider = new FileProvider(liveUri, null);
 		        demuxer = new Spif2Demuxer(provider);
 	        }
 

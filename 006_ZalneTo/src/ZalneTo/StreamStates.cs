@@ -10,5 +10,6 @@ namespace ZalneTo
 		/// This file defines no transition into Halted.
 		/// </summary>
 		Halted,
+		Reconnecting,
 	}
 }

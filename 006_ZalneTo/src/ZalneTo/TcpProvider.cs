@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using spif;
+using Stream = System.IO.Stream;
 
 namespace ZalneTo
 {
@@ -55,7 +56,6 @@ namespace ZalneTo
 		public override void Dispose()
 		{
 			LogSender._Log("I HTTP2902 CTcpProvider::~dtor() called for instance {0}", GetHashCode());
-            TerminateEvent.Set();
         	Close();
 
         	if (_tcpClient != null)
