@@ -35,11 +35,13 @@ namespace StatsReceiver
                         continue;
                     }
                     string body;
-                    using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
+                    using (var input = new StreamReader(context.Request.InputStream, Encoding.UTF8))
                     {
-                        body = reader.ReadToEnd();
+                        body = input.ReadToEnd();
                     }
-                    string line = JObject.Parse(body).ToString(Formatting.None);
+                    // Dates stay as sent (with their UTC offset), not re-read as local times.
+                    var reader = new JsonTextReader(new StringReader(body)) { DateParseHandling = DateParseHandling.None };
+                    string line = JObject.Load(reader).ToString(Formatting.None);
                     if (args.Length > 1)
                     {
                         File.AppendAllText(args[1], line + "\n");
