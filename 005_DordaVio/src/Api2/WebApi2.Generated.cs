@@ -1,5 +1,3 @@
-using System = global::System;
-
 namespace DordaVio.Api2
 {
     [System.CodeDom.Compiler.GeneratedCode("NJsonSchema", "9.10.27.0 (Newtonsoft.Json v9.0.0.0)")]

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using DordaVio.Api2;
 using Newtonsoft.Json.Linq;
 using ZalneTo;
-using System.Windows;
+using System.Windows.Forms;
 
 namespace DordaVio.RecordSwitch
 {
@@ -81,7 +81,7 @@ namespace DordaVio.RecordSwitch
                 // ClientException is caught before Exception so its message, which already has the
                 // text prefix, is shown or rethrown as it is.
                 if (showMessage)
-                    MessageBox.Show(exc.Message, "Ошибка старта записи", MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show(exc.Message, "Ошибка старта записи", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 else
                     throw;
             }
@@ -94,7 +94,7 @@ namespace DordaVio.RecordSwitch
                     exc.InnerException?.Message ?? exc.Message,
                     exc.InnerException?.StackTrace ?? exc.StackTrace);
                 if (showMessage)
-                    MessageBox.Show($"Ошибка старта записи: {exc.InnerException?.Message ?? exc.Message}", "Ошибка старта записи", MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show($"Ошибка старта записи: {exc.InnerException?.Message ?? exc.Message}", "Ошибка старта записи", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 else
                     throw;
             }
@@ -145,7 +145,7 @@ namespace DordaVio.RecordSwitch
             catch (ClientException exc)
             {
                 if (showMessage)
-                    MessageBox.Show(exc.Message, "Ошибка старта записи", MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show(exc.Message, "Ошибка старта записи", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 else
                     throw;
             }
@@ -156,7 +156,7 @@ namespace DordaVio.RecordSwitch
                     exc.InnerException?.Message ?? exc.Message,
                     exc.InnerException?.StackTrace ?? exc.StackTrace);
                 if (showMessage)
-                    MessageBox.Show($"Ошибка остановки записи: {exc.InnerException?.Message ?? exc.Message}", "Ошибка остановки записи", MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show($"Ошибка остановки записи: {exc.InnerException?.Message ?? exc.Message}", "Ошибка остановки записи", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 else
                     throw;
             }

@@ -3,15 +3,13 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Web;
-using System.Windows;
+using System.Windows.Forms;
 using DordaVio.Advertizer;
 using DordaVio.Onvif;
 using DordaVio.Rtsp;
 using ConfigLib;
 using LoggerLib;
 using Newtonsoft.Json.Linq;
-using Rtsp;
-using Rtsp.Messages;
 
 namespace DordaVio.StreamsWrapper
 {
