@@ -39,6 +39,10 @@ namespace LoggerLib
 		/// first pong.
 		/// </summary>
 		private readonly Dictionary<string, Tuple<DateTime, int>> _knownClients = new Dictionary<string, Tuple<DateTime, int>>();
+		/// <summary>
+		/// Key is the client endpoint; value is when it last answered a ping (or first appeared).
+		/// </summary>
+		private readonly Dictionary<string, DateTime> _lastAnswer = new Dictionary<string, DateTime>();
 		
 		public LogListener(string listenEndPoint) : base()
 		{
@@ -92,6 +96,7 @@ namespace LoggerLib
 				if (!_knownClients.ContainsKey(sourceEndPoint))
 				{
 					_knownClients.Add(sourceEndPoint, new Tuple<DateTime, int>(DateTime.Now, 0));
+					_lastAnswer[sourceEndPoint] = DateTime.Now;
 				}
 			}
 			
@@ -116,13 +121,14 @@ namespace LoggerLib
 					switch (logPing.Message)
 					{
 						case "pong":
-							// Only the first pong records the process id and refreshes the
-							// timestamp.
+							_lastAnswer[sourceEndPoint] = DateTime.Now;
+							// Only the first pong records the process id.
 							if (_knownClients.ContainsKey(sourceEndPoint) && _knownClients[sourceEndPoint].Item2 == 0) 
 								_knownClients[sourceEndPoint] = new Tuple<DateTime, int>(DateTime.Now, processId);
 							break;
 						case "quit":
 							_knownClients.Remove(sourceEndPoint);
+							_lastAnswer.Remove(sourceEndPoint);
 							$"Process {processId} was shutted down ........................"._LogRaw();
 							
 							OnModuleQuit?.Invoke(processId);
@@ -180,9 +186,9 @@ namespace LoggerLib
 					{
 						var value = _knownClients[clientKey];
 						
-						// A client whose time is older than 5000 ms is dropped; only a first pong
-						// refreshes it, so 0-id clients go silently.
-						if (DateTime.Now - value.Item1 <= TimeSpan.FromMilliseconds(LogListener.InstanceDeadAfterMs))
+						// A client that has not answered for 5000 ms is dropped; one that never sent
+						// a pong (id 0) goes silently.
+						if (DateTime.Now - _lastAnswer[clientKey] <= TimeSpan.FromMilliseconds(LogListener.InstanceDeadAfterMs))
 							continue;
 
 						removeKeys.Add(clientKey);
@@ -210,6 +216,7 @@ namespace LoggerLib
 					foreach (var key in removeKeys)
 					{
 						_knownClients.Remove(key);
+						_lastAnswer.Remove(key);
 					}
 				}
 				

@@ -3,6 +3,8 @@ using System.Windows.Forms;
 using Netlib2;
 using Netlib2.Interfaces;
 using Netlib2.Timestamps;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using RempackLib;
 
 namespace ConfigLib
@@ -63,6 +65,12 @@ namespace ConfigLib
         else
         {
           cfgChunk.Value = ("/" + cfgChunk.Pathname)._CfgGetObject(cfgChunk.DefaultValue);
+        }
+        // a JSON token cannot be serialized into the reply: a value goes back as itself, a section as its JSON text
+        var token = cfgChunk.Value as JToken;
+        if (token != null)
+        {
+          cfgChunk.Value = token is JValue ? ((JValue)token).Value : token.ToString(Formatting.None);
         }
       }
       catch (Exception e)

@@ -76,6 +76,13 @@ namespace RempackLib {
 			base.Dispose ();
 			// The quit notice is sent after the thread has stopped.
 			SendQuitMessage ();
+			// As with ConfigNetbase, the next Instance(endPoint) builds a new client.
+			_logClient.Dispose ();
+			lock ( Lock ) {
+				if ( _instance == this ) {
+					_instance = null;
+				}
+			}
 		}
 
 		private void SendQuitMessage () {

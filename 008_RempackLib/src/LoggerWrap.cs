@@ -10,7 +10,9 @@ namespace RempackLib {
 		}
 
 		public static void Dispose () {
-			NetlibException.ExecuteNoException ( () => LoggerNetbase.Instance ().Dispose () );
+			// Through IDisposable: that Dispose also sends the quit notice, NetlibThread's only stops
+			// the thread.
+			NetlibException.ExecuteNoException ( () => ( (IDisposable)LoggerNetbase.Instance () ).Dispose () );
 		}
 
 		public static DateTime LastPongTimestamp () {

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Security.Cryptography;
+using System.Text;
 using Netlib2.Interfaces;
 
 namespace Netlib2
@@ -40,7 +42,7 @@ namespace Netlib2
         {
             lock (_handlers)
             {
-                _handlers[type.GUID] = new KeyValuePair<Type, INetlibHandler>(type, handler);
+                _handlers[TypeGuid(type)] = new KeyValuePair<Type, INetlibHandler>(type, handler);
             }
         }
 
@@ -54,7 +56,19 @@ namespace Netlib2
             using (var stream = new MemoryStream())
             {
                 new BinaryFormatter().Serialize(stream, value);
-                _transport.SendPlainTo(endPoint, value.GetType().GUID, stream.GetBuffer(), 0, (int) stream.Length);
+                _transport.SendPlainTo(endPoint, TypeGuid(value.GetType()), stream.GetBuffer(), 0, (int) stream.Length);
+            }
+        }
+
+        /// <summary>
+        /// The type's tag: Mono gives every type without a GuidAttribute the empty Guid, so the
+        /// tag is derived from the type's full name, the same on both ends.
+        /// </summary>
+        private static Guid TypeGuid(Type type)
+        {
+            using (var md5 = MD5.Create())
+            {
+                return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(type.FullName)));
             }
         }
 

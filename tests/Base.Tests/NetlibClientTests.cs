@@ -14,6 +14,11 @@ namespace Base.Tests
             public object Text;
         }
 
+        [Serializable]
+        public class OtherNote
+        {
+        }
+
         private class Collector : INetlibHandler
         {
             public readonly ManualResetEvent Received = new ManualResetEvent(false);
@@ -29,7 +34,7 @@ namespace Base.Tests
         }
 
         [Fact]
-        public void SentObjectReachesTheHandlerOfItsTypeAndCanBeAnswered()
+        public void SentObjectReachesTheHandlerOfItsTypeAmongOthersAndCanBeAnswered()
         {
             using (var server = new NetlibClient("server"))
             using (var client = new NetlibClient("client"))
@@ -38,6 +43,7 @@ namespace Base.Tests
                 var atClient = new Collector();
                 server.LocalEndPoint = "127.0.0.1:47311";
                 server.AddHandler(typeof(Note), atServer);
+                server.AddHandler(typeof(OtherNote), new Collector());
                 client.AddHandler(typeof(Note), atClient);
                 client.RemoteEndPoint = "127.0.0.1:47311";
 

@@ -1,0 +1,39 @@
+using ConfigLib;
+using System.IO;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Base.Tests
+{
+    public class ConfigTests
+    {
+        [Fact]
+        public void SettingsComeFromJsonWithDefaultsAndAreWrittenBack()
+        {
+            ConfigCorewrap.Dispose();
+            File.Delete(Out.File("xunit.console.json"));
+            File.WriteAllText(Out.File("xunit.console.json.def"), "{'xunit.console':{'ConfigTests':{'port':554,'name':'def'}}}");
+            try
+            {
+                Assert.Equal(554, "port"._CfgGetInt());
+                Assert.Equal("def", "name"._CfgGet());
+                "name"._CfgSet("cam");
+                "/other/key"._CfgSet(3);
+                Assert.Equal("cam", "name"._CfgGet());
+                Assert.Equal(3, ((JToken) "/other/key"._CfgGetObject()).Value<int>());
+                Assert.Equal(7, "missing"._CfgGetInt(7));
+                Assert.Throws<ConfigException>(() => "missing"._CfgGet());
+                ConfigCorewrap.Flush();
+                var saved = JObject.Parse(File.ReadAllText(Out.File("xunit.console.json")));
+                Assert.Equal("cam", (string) saved["xunit.console"]["ConfigTests"]["name"]);
+                Assert.Null(saved["xunit.console"]["ConfigTests"]["port"]);
+                Assert.Equal(3, (int) saved["other"]["key"]);
+            }
+            finally
+            {
+                ConfigCorewrap.Dispose();
+                File.Delete(Out.File("xunit.console.json.def"));
+            }
+        }
+    }
+}

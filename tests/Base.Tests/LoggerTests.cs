@@ -1,0 +1,71 @@
+using System;
+using System.IO;
+using LoggerLib;
+using Xunit;
+
+namespace Base.Tests
+{
+    public class LoggerTests : IDisposable
+    {
+        public LoggerTests()
+        {
+            LoggerCorewrap.Dispose();
+            foreach (var file in Directory.GetFiles(Out.Dir, "xunit.console*.log*"))
+            {
+                File.Delete(file);
+            }
+        }
+
+        public void Dispose()
+        {
+            LoggerCorewrap.Dispose();
+            LoggerSettings.IsDebugLogEnabled = false;
+            LoggerSettings.IsOutputToConsole = false;
+            LoggerSettings.RotateLogAfterSizeBytes = 1048576;
+            LoggerSettings.MaxRotatedLogsCount = 1;
+        }
+
+        [Fact]
+        public void LinesGoToTheLogTheDebugLogAndTheConsole()
+        {
+            LoggerSettings.IsDebugLogEnabled = true;
+            LoggerSettings.IsOutputToConsole = true;
+            var console = Out.CaptureConsole(out var previous);
+            try
+            {
+                "text {0}"._Log(42);
+                "debug {0}"._LogDebug("x");
+                "raw {0}"._LogRaw("Remote.Type", "Run");
+                Assert.True(Out.WaitFor(() => console.ToString().Contains("raw {0}")));
+            }
+            finally
+            {
+                Console.SetOut(previous);
+            }
+            LoggerCorewrap.Dispose();
+            var log = Out.Read("xunit.console.log");
+            Assert.Contains("xunit.console.exe.LoggerTests.LinesGoToTheLogTheDebugLogAndTheConsole: text 42", log);
+            Assert.Contains(" - Remote.Type.Run: raw {0}", log);
+            Assert.DoesNotContain("debug x", log);
+            Assert.Contains(": debug x", Out.Read("xunit.console_debug.log"));
+        }
+
+        [Fact]
+        public void FlushRotatesAFullLogIntoNumberedFiles()
+        {
+            LoggerSettings.RotateLogAfterSizeBytes = 1;
+            LoggerSettings.MaxRotatedLogsCount = 2;
+            foreach (var text in new[] { "first", "second", "third" })
+            {
+                text._Log();
+                Assert.True(Out.WaitFor(() =>
+                {
+                    LoggerCorewrap.Flush();
+                    return File.Exists(Out.File("xunit.console_01.log")) && Out.Read("xunit.console_01.log").Contains(text);
+                }));
+            }
+            Assert.Contains("second", Out.Read("xunit.console_02.log"));
+            Assert.False(File.Exists(Out.File("xunit.console_03.log")));
+        }
+    }
+}
