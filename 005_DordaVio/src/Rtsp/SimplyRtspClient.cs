@@ -23,6 +23,7 @@ namespace DordaVio.Rtsp
 		private readonly string _urlText;
 		private readonly ManualResetEvent _isAuthFinished = new ManualResetEvent(false);
 		private bool _authSuccess;
+		private bool _credentialsSent;
 		private readonly RtspRequestDescribe _describeMessage;
 
 		public SimplyRtspClient(Uri url)
@@ -85,6 +86,7 @@ namespace DordaVio.Rtsp
 					return false;
 				}
 				_authSuccess = false;
+				_credentialsSent = false;
 				using (var rtspClient = new RtspListener(transport))
 				{
 					rtspClient.MessageReceived += RtspClientOnMessageReceived;
@@ -108,7 +110,7 @@ namespace DordaVio.Rtsp
 					Console.WriteLine(@"Got Error in RTSP Reply " + message.ReturnCode + @" " + message.ReturnMessage);
 					// A 401 after credentials were already sent means the login was rejected, so
 					// the wait ends with failure.
-					if (message.ReturnCode == 401 && _describeMessage.Headers.ContainsKey("Authorization"))
+					if (message.ReturnCode == 401 && _credentialsSent)
 					{
 						_isAuthFinished.Set();
 						return;
@@ -160,6 +162,7 @@ namespace DordaVio.Rtsp
 					var newMessage = _describeMessage.Clone() as RtspMessage;
 					AddAuthorization(newMessage, _userName, _password, responseType, realmName,
 						nonce, _urlText);
+					_credentialsSent = newMessage.Headers.ContainsKey("Authorization");
 
 					if (sender is RtspListener listener)
 					{
