@@ -11,12 +11,14 @@ namespace ZalneTo
         private unsafe void MakeOpen()
         {
             int result;
+            // CreateFeed takes the scheme in any case; FFmpeg knows it only in lower case.
+            var uri = "rtsp" + Source.GetUri().Substring(4);
             fixed (AVDictionary** options = &_options)
             fixed (AVFormatContext** formatContext = &_inputFormatContext)
             {
                 ffmpeg.av_dict_set(options, "rtsp_transport", "tcp", 0);
                 ffmpeg.av_dict_set(options, "timeout", "15000000", 0);
-                result = ffmpeg.avformat_open_input(formatContext, Source.GetUri(), null, options);
+                result = ffmpeg.avformat_open_input(formatContext, uri, null, options);
                 ffmpeg.av_dict_free(options);
             }
             if (result < 0)
