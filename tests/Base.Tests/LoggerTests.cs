@@ -33,7 +33,10 @@ namespace Base.Tests
             var console = Out.CaptureConsole(out var previous);
             try
             {
-                "text {0}"._Log(42);
+                for (int i = 0; i < 3; i++)
+                {
+                    "text {0}"._Log(42);
+                }
                 "debug {0}"._LogDebug("x");
                 "raw {0}"._LogRaw("Remote.Type", "Run");
                 Assert.True(Out.WaitFor(() => console.ToString().Contains("raw {0}")));
@@ -45,6 +48,8 @@ namespace Base.Tests
             LoggerCorewrap.Dispose();
             var log = Out.Read("xunit.console.log");
             Assert.Contains("xunit.console.exe.LoggerTests.LinesGoToTheLogTheDebugLogAndTheConsole: text 42", log);
+            // repeats are written once, counted, when another line comes
+            Assert.Matches(@"\] - \(2\) - \{\d+\} - xunit\.console\.exe\.LoggerTests\.\w+: text 42", log);
             Assert.Contains(" - Remote.Type.Run: raw {0}", log);
             Assert.DoesNotContain("debug x", log);
             Assert.Contains(": debug x", Out.Read("xunit.console_debug.log"));
