@@ -39,8 +39,14 @@ namespace SpifServer
                     if (p.ExitCode != 0)
                         throw new IOException("ffmpeg failed to make the test clip: exit " + p.ExitCode);
                 }
-                if (!File.Exists(path))
+                try
+                {
                     File.Move(tmp, path);
+                }
+                catch (IOException)
+                {
+                    // another process made it first
+                }
                 File.Delete(tmp);
             }
             return new H264Clip(File.ReadAllBytes(path), width, height, fps);

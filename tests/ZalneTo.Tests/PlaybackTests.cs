@@ -174,8 +174,8 @@ namespace ZalneTo.Tests
             closed.Dispose();
             using (var player = new Player("http://" + Host(closed) + "/video", -1))
             {
-                Assert.True(player.WaitFor(() => player.Api.GetRetryCount() >= 2), "retries: " + player.Api.GetRetryCount());
-                Assert.True(player.Failures.Count >= 2);
+                Assert.True(player.WaitFor(() => player.Api.GetRetryCount() >= 2 && player.Failures.Count >= 2),
+                    "retries: " + player.Api.GetRetryCount());
                 Assert.Equal(StreamStates.Connecting, player.Api.GetStreamState());
             }
 
