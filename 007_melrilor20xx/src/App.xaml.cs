@@ -12,7 +12,6 @@ using BaseLib;
 using ConfigLib;
 using ZalneTo;
 using LoggerLib;
-using MahApps.Metro.Controls.Dialogs;
 using UiToolset.Video;
 using static LoggerLib.LoggerCorewrap;
 
@@ -107,12 +106,12 @@ namespace melrilor20xx
                 catch { /*NOP*/}
 
                 Current.DispatcherUnhandledException += CurrentOnDispatcherUnhandledException;
-                _Log(@"Application version {0} successfully started!", Assembly.GetEntryAssembly()?.GetName().Version?.ToString() ?? @"UNKNOWN");
+                LoggerCorewrap._Log(@"Application version {0} successfully started!", Assembly.GetEntryAssembly()?.GetName().Version?.ToString() ?? @"UNKNOWN");
                 base.OnStartup(e);
             }
             catch (Exception ex)
             {
-                _LogDebug(@"Startup exception: {0} {1}", ex.Message, ex.StackTrace);
+                LoggerCorewrap._LogDebug(@"Startup exception: {0} {1}", ex.Message, ex.StackTrace);
                 Current.Shutdown(-1);
             }
         }

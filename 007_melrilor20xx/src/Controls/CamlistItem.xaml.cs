@@ -5,9 +5,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using DordaVio.RecordSwitch;
 using DordaVio.StreamsWrapper;
-using DordaVio.StreamsWrapper.Exceptions;
 using melrilor20xx.Controls.Common;
-using melrilor20xx.UsefulObjects;
 
 namespace melrilor20xx.Controls
 {
@@ -91,7 +89,7 @@ namespace melrilor20xx.Controls
             var pid = StreamsWrapper.Instance().GetCameraDescriptionByFqdn(PlaceId);
             if (pid == null) return;
             PlaceType = pid.CameraType;
-            RemoveLink.Visibility = PlaceType == CameraDescription.DeviceType.IpCamera ? Visibility.Visible : Visibility.Collapsed;
+            RemoveLink.Visibility = PlaceType == CameraDescription.DeviceType.Rtsp ? Visibility.Visible : Visibility.Collapsed;
             
             var name = pid.GetFormattedName();
             var errors = pid.ErrorMessages;
@@ -106,7 +104,7 @@ namespace melrilor20xx.Controls
 
             // IP cameras show only the power light: columns 2–4 and every status line are hidden,
             // and the method returns before the module logic runs.
-            if (PlaceType == CameraDescription.DeviceType.IpCamera) // IP camera
+            if (PlaceType == CameraDescription.DeviceType.Rtsp) // IP camera
             {
                 TitleGrid.ColumnDefinitions[2].Width = new GridLength(0);
                 TitleGrid.ColumnDefinitions[3].Width = new GridLength(0);
@@ -143,17 +141,17 @@ namespace melrilor20xx.Controls
 
             IsOffline = pid.IsOffline;
             var pakModeString = IsOffline ? @"ПАК выключен" : @"ПАК включен";
-            if (PlaceType == CameraDescription.DeviceType.IpModule)
+            if (PlaceType == CameraDescription.DeviceType.Ip)
                 pakModeString = pakModeString.Replace("ПАК", "IP ПАК");
             PakMode.Text = pakModeString;
 
             var recordMode = pid.IsRecorded;
-            // Counts as "manual recording" only for full record on a module that is online.
-            IsRecorded = recordMode == CameraDescription.RecordMode.cmFullRecord && !IsOffline;
+            // Counts as "manual recording" only for Manual on a module that is online.
+            IsRecorded = recordMode == CameraDescription.RecordMode.Manual && !IsOffline;
             // For PPE objects the light is green only when manual recording is on. For other
-            // modules, any mode except full stop on an online module counts as recording
+            // modules, any mode except None on an online module counts as recording
             // correctly.
-            var correctlyRecorded = pid.IsPpeObject ? IsRecorded : recordMode != CameraDescription.RecordMode.cmFullStop && !IsOffline;
+            var correctlyRecorded = pid.IsPpeObject ? IsRecorded : recordMode != CameraDescription.RecordMode.None && !IsOffline;
             var recordString = IsRecorded ? @"Запись вручную запущена" : @"Запись вручную не запущена";
             var isBroadcasting = pid.IsBroadcasted && !IsOffline;
             var broadcastString = isBroadcasting ? @"Идёт трансляция" : @"Трансляции нет";
@@ -163,17 +161,17 @@ namespace melrilor20xx.Controls
             RecordLink.IsEnabled = true;
             RecordLink.Visibility = IsOffline ? Visibility.Collapsed : Visibility.Visible;
 
-            // Auto mode is reported for the cmAutoStop state, and only while online.
-            var isAutoMode = recordMode == CameraDescription.RecordMode.cmAutoStop && !IsOffline;
+            // Auto mode is reported for the Auto state, and only while online.
+            var isAutoMode = recordMode == CameraDescription.RecordMode.Auto && !IsOffline;
             AutoRecordMode.Visibility = isAutoMode ? Visibility.Visible : Visibility.Collapsed;
             
-            if (PlaceType == CameraDescription.DeviceType.VideoModule)
+            if (PlaceType == CameraDescription.DeviceType.Usb)
             {
                 BroadcastMode.Text = broadcastString;
                 BroadcastMode.Visibility = Visibility.Visible;
             }
 
-            if (PlaceType == CameraDescription.DeviceType.IpModule)
+            if (PlaceType == CameraDescription.DeviceType.Ip)
             {
                 FreeSpace.Text = $@"Места на SD карте: {(int) pid.DiskFreeSpacePercent}%";
                 FreeSpace.Visibility = Visibility.Visible;
@@ -233,7 +231,7 @@ namespace melrilor20xx.Controls
             if (e.ClickCount != 2) return;
             
             // Only IP cameras can be renamed; a double-click on a module title does nothing.
-            if (PlaceType != CameraDescription.DeviceType.IpCamera)
+            if (PlaceType != CameraDescription.DeviceType.Rtsp)
                 return;
 
             if (TitleEditBlock.Visibility == Visibility.Hidden)

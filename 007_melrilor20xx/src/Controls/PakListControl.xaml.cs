@@ -259,11 +259,11 @@ namespace melrilor20xx.Controls
             {
                 Content = item
             };
-            // GOB devices go to the IP list and PAK devices to the PAK list; every other device
+            // Ip devices go to the IP PAK list and Usb devices to the PAK list; every other device
             // type ends up in the RTSP list.
-            if (item.PlaceType == CameraDescription.DeviceType.GOB)
+            if (item.PlaceType == CameraDescription.DeviceType.Ip)
                 IpPakList.Items.Add(combo);
-            else if (item.PlaceType == CameraDescription.DeviceType.PAK)
+            else if (item.PlaceType == CameraDescription.DeviceType.Usb)
                 PakList.Items.Add(combo);
             else
                 RtspList.Items.Add(combo);

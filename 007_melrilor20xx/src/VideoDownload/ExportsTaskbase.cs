@@ -88,8 +88,8 @@ namespace melrilor20xx.VideoDownload
                 bool failed2 = false;
 
                 var description = StreamsWrapper.Instance().GetCameraDescriptionByFqdn(placeId);
-                // Wall devices take only stream 1 and get no second-camera tasks.
-                var isRoom = description.CameraType == CameraDescription.DeviceType.Wall;
+                // Ip devices take only stream 1 and get no second-camera tasks.
+                var isRoom = description.CameraType == CameraDescription.DeviceType.Ip;
                 if (isRoom)
                 {
                     failed2 = true;
@@ -212,16 +212,16 @@ namespace melrilor20xx.VideoDownload
             }
             var fromUx = ((int)Timestamps.DateTimeToUnixTime(from)).ToString();
             string toUx = ((int)Timestamps.DateTimeToUnixTime(to)).ToString();
-            if (description.CameraType == CameraDescription.DeviceType.Wall)
+            if (description.CameraType == CameraDescription.DeviceType.Ip)
             {
-                // Wall devices get the literal placeholders "[from]" and "[to]" in the file name
+                // Ip devices get the literal placeholders "[from]" and "[to]" in the file name
                 // instead of Unix times.
                 fromUx = "[from]";
                 toUx = "[to]";
             }
             string taskFile = string.Format("{0}#{1}#{2}_{3}-{4}-{5}", classroomStr, streamIndex, fileIndex, streamId, fromUx, toUx);
             var info2 = from.ToLocalTime().Date.ToLongDateString() + ", " + from.ToLocalTime().ToShortTimeString() + " - " + to.ToLocalTime().ToShortTimeString() + LanguageCorewrap.TR(", Аудитория ") + classroomStr2;
-            if (description.CameraType != CameraDescription.DeviceType.Wall)
+            if (description.CameraType != CameraDescription.DeviceType.Ip)
             {
                 info2 += ", камера " + streamIndex;
             }
@@ -506,7 +506,7 @@ namespace melrilor20xx.VideoDownload
                     // The '#' marks in the task name become folders under the target, for example
                     // "2024-03-05#" becomes the subfolder "2024-03-05/".
                     var destinationFile = storeFolder + "/" + Path.GetFileNameWithoutExtension(taskFileName).Replace('#', '/');
-                    var isSpif = description.CameraType == CameraDescription.DeviceType.Wall;
+                    var isSpif = description.CameraType == CameraDescription.DeviceType.Ip;
                     if (isSpif)
                     {
                         destinationFile += ".spif";
@@ -522,7 +522,7 @@ namespace melrilor20xx.VideoDownload
                     catch { }
                     if (isSpif)
                     {
-                        // Wall devices download through VkDownloader, and the wait is cancelled on
+                        // Ip devices download through VkDownloader, and the wait is cancelled on
                         // global shutdown. Other devices get a plain HTTP download to an .mp4
                         // file.
                         VkDownloader.DownloadPeriod(downloadUrl, destinationFile).Wait(StreamsWrapper.Instance().GlobalShutdownToken);

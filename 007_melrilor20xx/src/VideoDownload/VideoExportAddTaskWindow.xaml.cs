@@ -162,7 +162,7 @@ namespace melrilor20xx.VideoDownload
             foreach (var camera in items)
             {
                 var camDesc = DordaVio.StreamsWrapper.StreamsWrapper.Instance().GetCameraDescriptionByFqdn(camera.Item2);
-                if(camDesc.CameraType == CameraDescription.DeviceType.Computer)
+                if(camDesc.CameraType == CameraDescription.DeviceType.Rtsp)
                 {
                     continue;
                 }
@@ -198,7 +198,7 @@ namespace melrilor20xx.VideoDownload
         }
         void UpdateExportButtonState()
         {
-            bool anyChecked = PakList.Instance.Items.Cast<CheckedListItem<string>>().Any((result) => result.IsChecked);
+            bool anyChecked = PakList.CheckList.Items.Cast<CheckedListItem<string>>().Any((result) => result.IsChecked);
             ExportButton.IsEnabled = anyChecked;
         }
 
@@ -337,12 +337,12 @@ namespace melrilor20xx.VideoDownload
                     + @", "
                     + CalendarFrom.SelectedDateTime.ToShortTimeString() + @" - " + CalendarTo.SelectedDateTime.ToShortTimeString();
 
-                foreach (CheckedListItem<string> camera in PakList.Instance.Items)
+                foreach (CheckedListItem<string> camera in PakList.CheckList.Items)
                 {
                     if (!camera.IsChecked)
                         continue;
                     // Прокручиваем к первой выбранной аудитории
-                    PakList.Instance.ScrollIntoView(camera);
+                    PakList.CheckList.ScrollIntoView(camera);
                     break;
                 }
             }

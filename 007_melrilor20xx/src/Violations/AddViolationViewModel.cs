@@ -160,7 +160,7 @@ namespace melrilor20xx.Violations
                 // IndexOf returns -1 when the stream is not listed, which shows as "камера 0".
                 int camIndex = Array.IndexOf(streamsIndexes, streamId);
 
-                AudienceNumber = cd.CameraType != CameraDescription.DeviceType.IpCamera
+                AudienceNumber = cd.CameraType != CameraDescription.DeviceType.Rtsp
                     ? deviceName + ", камера " + (camIndex + 1)
                     : deviceName + ", IP камера";
                 AudienceName = deviceExtName;

@@ -1,6 +1,5 @@
 using melrilor20xx.Violations.Model;
 using LoggerLib;
-using Microsoft.WindowsAPICodePack.ApplicationServices;
 using Netlib2.SyncPrimitives;
 using Newtonsoft.Json.Linq;
 using System;

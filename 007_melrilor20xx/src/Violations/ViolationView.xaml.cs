@@ -98,14 +98,14 @@ namespace melrilor20xx.Violations
 
             var place = StreamsWrapper.Instance().GetFqdnByStreamId(ViolationData.StreamId);
             var cam = StreamsWrapper.Instance().GetCameraDescriptionByFqdn(place);
-            CameraDescription.DeviceType type = CameraDescription.DeviceType.Unknown;
+            CameraDescription.DeviceType type = CameraDescription.DeviceType.None;
             if (cam != null)
             {
                 type = cam.CameraType;
             }
 
             PlaybackLabel.IsInactive = string.IsNullOrEmpty(place) ||
-                                       type == CameraDescription.DeviceType.Backup;
+                                       type == CameraDescription.DeviceType.Rtsp;
 
             // Zero counts as local here but not in the visibility checks above, so an id of
             // exactly zero shows the handle links while the status reads local.
@@ -171,8 +171,8 @@ namespace melrilor20xx.Violations
                 }
             }
 
-            // Backup cameras get no site or place links, and playback is disabled for them above.
-            if (type == CameraDescription.DeviceType.Backup)
+            // RTSP cameras get no site or place links, and playback is disabled for them above.
+            if (type == CameraDescription.DeviceType.Rtsp)
             {
                 ObjectText.Visibility = Visibility.Collapsed;
                 ObjectTextDiv.Visibility = Visibility.Collapsed;

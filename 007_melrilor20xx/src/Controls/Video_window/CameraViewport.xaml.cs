@@ -90,13 +90,13 @@ public partial class CameraViewport : UserControl
             
             CameraTitle.Text = cameraInfo?.GetFormattedName() ?? "";
 
-            CameraSwitchButtons.Visibility = cameraInfo != null && cameraInfo.CameraType == CameraDescription.DeviceType.TwoStreams ? Visibility.Visible : Visibility.Hidden;
+            CameraSwitchButtons.Visibility = cameraInfo != null && cameraInfo.CameraType == CameraDescription.DeviceType.Usb ? Visibility.Visible : Visibility.Hidden;
             
-            ExportButtonContainer.Visibility = cameraInfo != null && cameraInfo.CameraType == CameraDescription.DeviceType.File
+            ExportButtonContainer.Visibility = cameraInfo != null && cameraInfo.CameraType == CameraDescription.DeviceType.Rtsp
                 ? Visibility.Collapsed
                 : Visibility.Visible;
             
-            // Record and export are shown or hidden together. Both are collapsed for File cameras.
+            // Record and export are shown or hidden together. Both are collapsed for RTSP cameras.
             RecordButtonContainer.Visibility = ExportButtonContainer.Visibility;
         }
         
@@ -369,7 +369,7 @@ public partial class CameraViewport : UserControl
             // RTSP archive stream is a special case. Main stream is mandatory, show correct image hint.
             var cameraInfo = ((CamerasStorage)StreamsWrapper.Instance()).GetCameraDescriptionByFqdn(PlaceId);
 
-            if (cameraInfo != null && cameraInfo.CameraType == CameraDescription.DeviceType.File && _isArchiveRequested)
+            if (cameraInfo != null && cameraInfo.CameraType == CameraDescription.DeviceType.Rtsp && _isArchiveRequested)
             {
                 NoRtspVideoImage.Visibility = Visibility.Visible;
             }
@@ -481,7 +481,7 @@ public partial class CameraViewport : UserControl
 
                 // cameraInfo is dereferenced without a null check, so StartPlayback expects
                 // PlaceId to name a known camera.
-                if (cameraInfo.CameraType == CameraDescription.DeviceType.Archive)
+                if (cameraInfo.CameraType == CameraDescription.DeviceType.Ip)
                 {
                     if (_isArchiveRequested)
                     {
@@ -497,9 +497,9 @@ public partial class CameraViewport : UserControl
                         isCameraReady = true;
                     }
                 }
-                else if (cameraInfo.CameraType == CameraDescription.DeviceType.File)
+                else if (cameraInfo.CameraType == CameraDescription.DeviceType.Rtsp)
                 {
-                    // A File camera can only play live. Asking it for the archive leaves the
+                    // An RTSP camera can only play live. Asking it for the archive leaves the
                     // camera not ready, which leads to the no-RTSP-video image.
                     isCameraReady = !_isArchiveRequested;
                 }
@@ -520,9 +520,9 @@ public partial class CameraViewport : UserControl
                 }
             });
 
-            // The second stream is started only for TwoStreams cameras. For all other types, slot
+            // The second stream is started only for Usb (two-camera) devices. For all other types, slot
             // 1 stays null after a restart.
-            if (cameraInfo.CameraType == CameraDescription.DeviceType.TwoStreams)
+            if (cameraInfo.CameraType == CameraDescription.DeviceType.Usb)
             {
                 Task.Run(() =>
                 {

@@ -12,7 +12,6 @@ using DordaVio.StreamsWrapper;
 using ConfigLib;
 using ZalneTo;
 using melrilor20xx.Classes;
-using melrilor20xx.Controls.Archive_Control;
 using melrilor20xx.Violations;
 using Microsoft.Win32;
 
@@ -174,14 +173,14 @@ namespace melrilor20xx.Controls.Video_window
                 _lastArchiveStartupTimestamp = DateTime.MinValue;
                 // Runs on a pool thread (see Task.Run in the public overload), so this method
                 // touches only the viewport's playback calls and the timestamp field.
-                camView.StartPlayback(streamUrl1: camDesc.GetLiveUrlForStreamId(streamId1), streamUrl2: camDesc.GetLiveUrlForStreamId(streamId2),
-                    streamStartingTimestamp:DateTime.MinValue);
+                camView.StartPlayback(playbackUrl1: camDesc.GetLiveUrlForStreamId(streamId1), playbackUrl2: camDesc.GetLiveUrlForStreamId(streamId2),
+                    timestampFrom:DateTime.MinValue);
             }
             else
             {
                 _lastArchiveStartupTimestamp = desiredTime;
-                camView.StartPlayback(streamUrl1: camDesc.GetRawArchiveUrlForStreamId(streamId1), streamUrl2: camDesc.GetRawArchiveUrlForStreamId(streamId2),
-	                streamStartingTimestamp: desiredTime);
+                camView.StartPlayback(playbackUrl1: camDesc.GetRawArchiveUrlForStreamId(streamId1), playbackUrl2: camDesc.GetRawArchiveUrlForStreamId(streamId2),
+	                timestampFrom: desiredTime);
             }   
         }
 
@@ -517,7 +516,7 @@ namespace melrilor20xx.Controls.Video_window
 			var viewport = (CameraViewport)sender;
 			// On exit the viewport leaves full screen before it is cleared, so the other viewports
 			// are shown again.
-			if (button == CameraViewport.SideButtons.Exit)
+			if (button == CameraViewport.SideButtons.Delete)
 			{
 				viewport.Selected = false;
 				if (_fullScreen)
@@ -623,9 +622,9 @@ namespace melrilor20xx.Controls.Video_window
                 if (viewport.PlaceId == placeId)
                 {
                     CameraDescription desc = StreamsWrapper.Instance().GetCameraDescriptionByFqdn(placeId);
-                    // The button receives true when recording is not RecordOn. Only the first
+                    // The button receives true when recording is not Manual. Only the first
                     // viewport showing the place is updated.
-                    viewport.UpdateRecordButton(!(desc.IsRecorded == CameraDescription.RecordMode.RecordOn));
+                    viewport.UpdateRecordButton(!(desc.IsRecorded == CameraDescription.RecordMode.Manual));
                     break;
                 }
             }
