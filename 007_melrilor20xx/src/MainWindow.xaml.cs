@@ -33,7 +33,8 @@ namespace melrilor20xx
         public static CancellationToken GlobalShutdownToken => ShutdownTokenSource.Token;
 
         /// <summary>
-        /// Built-in layouts: square grids, as "left,top,width,height" percent rectangles.
+        /// Built-in layouts: square grids of percent rectangles; Parse takes the first value of each as
+        /// the left offset.
         /// </summary>
         private static readonly int[] GridSizes = { 1, 2, 3, 4 };
 
