@@ -35,6 +35,7 @@ public partial class ViolationsControl
 
     public ViolationsControl() {
         InitializeComponent();
+        ViolationsPauseButton.Click += (button, e) => ViolationsStopButtonClick(button);
         SyncViolations.OnUpdated += SyncViolationsOnOnUpdated;
     }
 
