@@ -36,8 +36,8 @@ namespace DordaVio.Onvif
       var rtspCameraOptions = new JObject();
       var uriBuilder = new UriBuilder(item.StreamUri)
       {
-        UserName = item.Username,
-        Password = item.Password,
+        UserName = Uri.EscapeDataString(item.Username),
+        Password = Uri.EscapeDataString(item.Password),
       };
       uriBuilder.Port = uriBuilder.Port <= 0 ? DefaultRtspPort : uriBuilder.Port;
       rtspCameraOptions["stream_uri"] = uriBuilder.ToString();

@@ -1,0 +1,66 @@
+using System;
+using System.Diagnostics;
+using DordaVio.Rtsp;
+using DordaVio.StreamsWrapper;
+using Xunit;
+
+namespace Discovery.Tests
+{
+    [Collection("cameras")]
+    public class DiscoveryTests
+    {
+        private readonly CameraSetup _setup;
+
+        public DiscoveryTests(CameraSetup setup)
+        {
+            _setup = setup;
+        }
+
+        private void AssertRtspDevice(string fqdn, string place, string liveUrl)
+        {
+            var register = _setup.Register;
+            CameraSetup.WaitFor(() => register.GetCameraDescriptionByFqdn(fqdn) != null);
+            var camera = register.GetCameraDescriptionByFqdn(fqdn);
+            Assert.Equal(CameraDescription.DeviceType.Rtsp, camera.CameraType);
+            Assert.Equal(place, (string)camera.GrabberDescription["place"]);
+            Assert.Equal(liveUrl, camera.GetLiveUrlForStreamId(register.EnumerateStreams(fqdn)[0]));
+        }
+
+        [Fact]
+        public void RefreshOnvifRegistersIsapiCameraWithItsChannel()
+        {
+            Assert.True(_setup.Refresh());
+            var camera = _setup.Isapi;
+            AssertRtspDevice(camera.SerialNumber, "Hall", $"rtsp://admin:s3cret@{camera.Address}:554/Streaming/Channels/101");
+        }
+
+        [Fact]
+        public void RefreshOnvifRegistersOnvifOnlyCameraAndSearchEnds()
+        {
+            Assert.True(_setup.Refresh());
+            var camera = _setup.OnvifOnly;
+            AssertRtspDevice(camera.SerialNumber, "Camera " + camera.Address, $"rtsp://admin:s3cret@{camera.Address}:554/Streaming/Channels/101");
+            CameraSetup.WaitFor(() => !_setup.Register.IsOnvifUpdating, 35000);
+        }
+
+        [Theory]
+        [InlineData("127.0.0.61")] // Digest
+        [InlineData("127.0.0.62")] // Basic
+        public void RtspProbeOpensOnlyWithTheRightAccount(string host)
+        {
+            Assert.True(new SimplyRtspClient(new Uri($"rtsp://admin:s3cret@{host}/Streaming/Channels/101")).TryOpenRtsp());
+            var watch = Stopwatch.StartNew();
+            Assert.False(new SimplyRtspClient(new Uri($"rtsp://admin:wrong@{host}/Streaming/Channels/101")).TryOpenRtsp());
+            Assert.True(watch.Elapsed < SimplyRtspClient.RtspProbeTimeout, "a rejected login ends the probe");
+        }
+
+        [Fact]
+        public void CameraAddedByUrlPlaysThatStream()
+        {
+            _setup.Register.AddOnvifCameraByUrl("rtsp://op:p%40ss@127.0.0.65/live/main", "Gate");
+            var camera = _setup.FindByPlace("Gate");
+            Assert.Equal(CameraDescription.DeviceType.Rtsp, camera.CameraType);
+            Assert.Equal("rtsp://op:p%40ss@127.0.0.65:554/live/main", camera.GetLiveUrlForStreamId(_setup.Register.EnumerateStreams(camera.Fqdn)[0]));
+        }
+    }
+}
