@@ -24,7 +24,7 @@ namespace melrilor20xx.Violations
                 CircUriListMarkers = ConfigCorewrap._CfgGet("MELRILOR/RemoteViolationsUri"),
                 CircUriUpdateMarkers = ConfigCorewrap._CfgGet("MELRILOR/UpdateViolationsUri"),
                 CircUriGetUserInfo = ConfigCorewrap._CfgGet("MELRILOR/GetUserInfoUri"),
-                IsSyncEnabled = ConfigCorewrap._CfgGet("MELRILOR/IsSyncEnabled", "yes").ToLower() == "no",
+                IsSyncEnabled = ConfigCorewrap._CfgGet("MELRILOR/IsSyncEnabled", "yes").ToLower() == "yes",
             },
 
             new SyncClientProfile()
@@ -32,7 +32,7 @@ namespace melrilor20xx.Violations
                 CircUriListMarkers = ConfigCorewrap._CfgGet("OGE/RemoteViolationsUri"),
                 CircUriUpdateMarkers = ConfigCorewrap._CfgGet("OGE/UpdateViolationsUri"),
                 CircUriGetUserInfo = ConfigCorewrap._CfgGet("OGE/GetUserInfoUri"),
-                IsSyncEnabled = ConfigCorewrap._CfgGet("OGE/IsSyncEnabled", "yes").ToLower() == "no",
+                IsSyncEnabled = ConfigCorewrap._CfgGet("OGE/IsSyncEnabled", "yes").ToLower() == "yes",
             },
         };
 

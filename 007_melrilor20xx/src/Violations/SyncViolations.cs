@@ -151,9 +151,9 @@ namespace melrilor20xx.Violations
 
                     JToken violationsData = SyncClient.GetRemoteViolations();
 
-                    // Only object children become ViolationData. Other tokens in the response are
-                    // skipped.
-                    var newData = violationsData.Children<JObject>().Select(item => new ViolationData(item, ""));
+                    // The response is one object keyed by violation id. Only values that are
+                    // objects become ViolationData; other tokens in the response are skipped.
+                    var newData = violationsData.Children<JProperty>().Select(p => p.Value).OfType<JObject>().Select(item => new ViolationData(item, ""));
 
                     lock (_lock)
                     {

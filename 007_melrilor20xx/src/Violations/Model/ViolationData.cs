@@ -96,7 +96,7 @@ namespace melrilor20xx.Violations.Model
             if (importData.ContainsKey("id")) Id = int.Parse(importData["id"].ToString());
 
             StreamId = importData["channel_id"].ToString();
-            Timestamp = DateTime.Parse(importData["start_at"].ToString());
+            Timestamp = (DateTime) importData["start_at"];
             // For example "5 March, 10:15:00"; the click handler relies on the date being the
             // first two words.
             TimestampText = Timestamp.ToString("M") + ", " + Timestamp.ToLongTimeString();
