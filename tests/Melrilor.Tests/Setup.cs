@@ -173,6 +173,7 @@ namespace Melrilor.Tests
             Pak.Dispose();
             Files.Dispose();
             Violations.Dispose();
+            try { Directory.Delete(WorkDir, true); } catch (IOException) { }
         }
     }
 

@@ -113,6 +113,7 @@ namespace Melrilor.Tests
         [Fact]
         public void SavedLocalViolationIsReadBackAndEditedInPlace()
         {
+            var zone = Environment.GetEnvironmentVariable("TZ");
             Environment.SetEnvironmentVariable("TZ", "Europe/Moscow");
             TimeZoneInfo.ClearCachedData();
             try
@@ -143,7 +144,7 @@ namespace Melrilor.Tests
             }
             finally
             {
-                Environment.SetEnvironmentVariable("TZ", null);
+                Environment.SetEnvironmentVariable("TZ", zone);
                 TimeZoneInfo.ClearCachedData();
             }
         }
