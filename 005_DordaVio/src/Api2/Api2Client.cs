@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
-using System.Net.Http;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -11,17 +11,16 @@ using Newtonsoft.Json.Linq;
 namespace DordaVio.Api2
 {
     /// <summary>
-    /// JSON client of a device's HTTP API (http://ip:8080/api/v2). One client per device and
-    /// account is shared by all callers, so Dispose leaves its connection open.
+    /// JSON client of a device's HTTP API (http://ip:8080/api/v2). Each call makes its own request,
+    /// so Dispose has nothing to free and the client stays usable.
     /// </summary>
     public class Api2Client : IDisposable
     {
-        private static readonly Dictionary<string, Api2Client> Clients = new Dictionary<string, Api2Client>();
-        private static readonly HttpMethod Patch = new HttpMethod("PATCH");
+        private const int RequestTimeoutMs = 15000;
 
         public static Stream_type StreamType { get; set; } = Stream_type.Main;
 
-        private readonly HttpClient _http;
+        private readonly NetworkCredential _credentials;
         private readonly string _user;
         private readonly string _password;
 
@@ -32,23 +31,12 @@ namespace DordaVio.Api2
             BaseUrl = baseUri.ToString().TrimEnd('/');
             _user = user ?? "";
             _password = password ?? "";
-            _http = new HttpClient(new HttpClientHandler { Credentials = new NetworkCredential(_user, _password) })
-            {
-                Timeout = TimeSpan.FromSeconds(15)
-            };
+            _credentials = new NetworkCredential(_user, _password);
         }
 
         public static Api2Client Instantiate(Uri baseUri, string user, string password)
         {
-            var key = baseUri + "|" + user + "|" + password;
-            lock (Clients)
-            {
-                if (!Clients.TryGetValue(key, out var client))
-                {
-                    Clients[key] = client = new Api2Client(baseUri, user, password);
-                }
-                return client;
-            }
+            return new Api2Client(baseUri, user, password);
         }
 
         public void Dispose()
@@ -72,23 +60,23 @@ namespace DordaVio.Api2
 
         public Task<JObject> GetMonitoringAsync(CancellationToken cancellationToken = default)
         {
-            return SendAsync<JObject>(HttpMethod.Get, "/monitoring.json", null, cancellationToken);
+            return SendAsync<JObject>("GET", "/monitoring.json", null, cancellationToken);
         }
 
         public Task<System_time> GetSystemTimeAsync()
         {
-            return SendAsync<System_time>(HttpMethod.Get, "/system/time", null, CancellationToken.None);
+            return SendAsync<System_time>("GET", "/system/time", null, CancellationToken.None);
         }
 
         public Task<Status_resp> SetRecordingManualAsync(string channel, Manual_body body)
         {
             var query = channel != null ? "?channel=" + Uri.EscapeDataString(channel) : "";
-            return SendAsync<Status_resp>(HttpMethod.Post, "/recording/manual" + query, body, CancellationToken.None);
+            return SendAsync<Status_resp>("POST", "/recording/manual" + query, body, CancellationToken.None);
         }
 
         public Task<Status_resp> PatchMetaInfoAsync(JObject metaInfo)
         {
-            return SendAsync<Status_resp>(Patch, "/meta", metaInfo, CancellationToken.None);
+            return SendAsync<Status_resp>("PATCH", "/meta", metaInfo, CancellationToken.None);
         }
 
         /// <summary>
@@ -96,7 +84,7 @@ namespace DordaVio.Api2
         /// </summary>
         public Task<ICollection<Minute_info>> GetStorageMinutesInRange(string streamId, int from, int to, CancellationToken cancellationToken)
         {
-            return SendAsync<ICollection<Minute_info>>(HttpMethod.Get,
+            return SendAsync<ICollection<Minute_info>>("GET",
                 $"/storage/minutes/{Uri.EscapeDataString(streamId)}?from={from}&to={to}", null, cancellationToken);
         }
 
@@ -105,23 +93,36 @@ namespace DordaVio.Api2
         /// </summary>
         public Task<ICollection<Stored_interval>> GetStoredIntervalsAsync(string streamId, CancellationToken cancellationToken)
         {
-            return SendAsync<ICollection<Stored_interval>>(HttpMethod.Get,
+            return SendAsync<ICollection<Stored_interval>>("GET",
                 $"/storage/intervals/{Uri.EscapeDataString(streamId)}", null, cancellationToken);
         }
 
-        private async Task<T> SendAsync<T>(HttpMethod method, string path, object body, CancellationToken cancellationToken)
+        /// <summary>
+        /// One call: Basic or Digest authentication as the device asks; an HTTP error status throws
+        /// a WebException.
+        /// </summary>
+        private async Task<T> SendAsync<T>(string method, string path, object body, CancellationToken cancellationToken)
         {
-            using (var request = new HttpRequestMessage(method, BaseUrl + path))
+            var request = (HttpWebRequest)WebRequest.Create(BaseUrl + path);
+            request.Method = method;
+            request.Credentials = _credentials;
+            using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
+            using (timeout.Token.Register(request.Abort))
             {
+                timeout.CancelAfter(RequestTimeoutMs);
                 if (body != null)
                 {
-                    request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+                    var data = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(body));
+                    request.ContentType = "application/json";
+                    using (var stream = await request.GetRequestStreamAsync().ConfigureAwait(false))
+                    {
+                        await stream.WriteAsync(data, 0, data.Length).ConfigureAwait(false);
+                    }
                 }
-                using (var response = await _http.SendAsync(request, cancellationToken).ConfigureAwait(false))
+                using (var response = await request.GetResponseAsync().ConfigureAwait(false))
+                using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                 {
-                    response.EnsureSuccessStatusCode();
-                    var text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                    return JsonConvert.DeserializeObject<T>(text);
+                    return JsonConvert.DeserializeObject<T>(await reader.ReadToEndAsync().ConfigureAwait(false));
                 }
             }
         }

@@ -94,14 +94,11 @@ namespace DordaVio.ArchiveCrawler {
 			}
 		}
 
-		/// <summary>
-		/// The channel is cleared in memory but not marked changed, so a save happens only after a
-		/// later SetPeriod.
-		/// </summary>
 		public void ResetChannel( string streamUid ) {
 			EnsureStreamUid( streamUid );
 			int bytesOffset= _streamIndexes[ streamUid ];
 			Array.Clear( FullBitmapChunk!, bytesOffset, BitmapSizeBytes );
+			_isChanged.Set();
 		}
 
 		public void SetPeriod( string streamUid, PeriodInfo periodInfo ) {

@@ -67,11 +67,9 @@ namespace DordaVio.RecordSwitch
                         else
                         {
                             LoggerCorewrap._LogDebug("Manual start recording for camera {0} was failed", cameraInfo.Fqdn);
-                            // With showMessage true, a refusal is only logged here. With
-                            // showMessage false, it becomes a ClientException, which the catch
-                            // below rethrows to the caller.
-                            if (!showMessage)
-                                throw new ClientException($"Ошибка старта записи: {response?.Errmsg ?? "Неизвестно"}");
+                            // A refusal becomes a ClientException, which the catch below shows or
+                            // rethrows to the caller.
+                            throw new ClientException($"Ошибка старта записи: {response?.Errmsg ?? "Неизвестно"}");
                         }
                     }
                 }
@@ -137,15 +135,14 @@ namespace DordaVio.RecordSwitch
                     else
                     {
                         LoggerCorewrap._LogDebug("Manual stop recording for camera {0} was failed", cameraInfo.Fqdn);
-                        if (!showMessage)
-                            throw new ClientException($"Ошибка остановки записи: {response?.Errmsg ?? "Неизвестно"}");
+                        throw new ClientException($"Ошибка остановки записи: {response?.Errmsg ?? "Неизвестно"}");
                     }
                 }
             }
             catch (ClientException exc)
             {
                 if (showMessage)
-                    MessageBox.Show(exc.Message, "Ошибка старта записи", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show(exc.Message, "Ошибка остановки записи", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 else
                     throw;
             }
