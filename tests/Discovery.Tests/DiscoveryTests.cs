@@ -62,5 +62,17 @@ namespace Discovery.Tests
             Assert.Equal(CameraDescription.DeviceType.Rtsp, camera.CameraType);
             Assert.Equal("rtsp://op:p%40ss@127.0.0.65:554/live/main", camera.GetLiveUrlForStreamId(_setup.Register.EnumerateStreams(camera.Fqdn)[0]));
         }
+    
+        [Fact]
+        public void RtspCamerasAreProbedForTheirAccount()
+        {
+            _setup.Register.AddOnvifCameraByUrl("rtsp://admin:s3cret@127.0.0.61/Streaming/Channels/101", "Right");
+            _setup.Register.AddOnvifCameraByUrl("rtsp://admin:wrong@127.0.0.61/Streaming/Channels/101", "Wrong");
+            CameraSetup.WaitFor(() => _setup.FindByPlace("Right").IsRtspAuthSuccess);
+            var wrong = _setup.FindByPlace("Wrong");
+            CameraSetup.WaitFor(() => _setup.Register.GetCameraJson(wrong.Fqdn).ContainsKey("is_rtsp_auth_success"));
+            Assert.False(_setup.FindByPlace("Wrong").IsRtspAuthSuccess);
+            Assert.False(_setup.FindByPlace("Wrong").IsOffline);
+        }
     }
 }

@@ -1,21 +1,27 @@
 using System;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using DordaVio.MetaPoller;
+using DordaVio.Rtsp;
 using DordaVio.StreamsWrapper;
 using LoggerLib;
+using Netlib2;
 using Newtonsoft.Json.Linq;
 
 namespace DordaVio.Advertizer
 {
 	/// <summary>
 	/// The device register, fed by the devices' UDP adverts on the broadcast port (a JSON object
-	/// keyed by fqdn, as OnvifItemConverter builds it) and by the metadata poller it owns.
+	/// keyed by fqdn, as OnvifItemConverter builds it), by the metadata poller it owns and by the
+	/// probe of the RTSP cameras, which send no adverts.
 	/// </summary>
 	public class AdvertizerClient : CamerasStorage, IMetaPollerContext
 	{
+		private static readonly TimeSpan RtspProbePeriod = TimeSpan.FromSeconds(30);
+		private readonly Dictionary<string, DateTime> _lastRtspProbe = new Dictionary<string, DateTime>();
 		private readonly UdpClient _advertSocket;
 		private readonly MetaPollerEngine _metaPoller;
 		private volatile bool _isDisposed;
@@ -31,6 +37,7 @@ namespace DordaVio.Advertizer
 			_advertSocket.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 			_advertSocket.Client.Bind(new IPEndPoint(IPAddress.Any, broadcastPort));
 			new Thread(ReceiveAdverts) { IsBackground = true, Name = "AdvertizerClient" }.Start();
+			new Thread(ProbeRtspCameras) { IsBackground = true, Name = "RtspProbe" }.Start();
 
 			_metaPoller = new MetaPollerEngine(this) { IsMonitoringEnabled = true };
 			_metaPoller.Start();
@@ -75,6 +82,45 @@ namespace DordaVio.Advertizer
 						LoggerCorewrap._LogDebug("Unable to take advert from {0}: {1}", source, e.Message);
 					}
 				}
+			}
+		}
+
+		/// <summary>
+		/// Every RtspProbePeriod each RTSP camera that answers on its port stays online and reports
+		/// whether its account opens the stream.
+		/// </summary>
+		private void ProbeRtspCameras()
+		{
+			while (!_isDisposed)
+			{
+				foreach (var fqdn in EnumerateFqdn())
+				{
+					if (GetCameraType(fqdn) != CameraDescription.DeviceType.Rtsp ||
+					    _lastRtspProbe.TryGetValue(fqdn, out var lastProbe) && DateTime.Now - lastProbe < RtspProbePeriod)
+					{
+						continue;
+					}
+					_lastRtspProbe[fqdn] = DateTime.Now;
+					NetlibException.ExecuteNoException(() => ProbeRtspCamera(fqdn));
+				}
+				Thread.Sleep(1000);
+			}
+		}
+
+		private void ProbeRtspCamera(string fqdn)
+		{
+			var streamUri = new Uri(GetCameraJson(fqdn)["cameras_rtsp"]["stream_uri"].ToString());
+			if (!AdvertizerUtilities.TryOpenCamera(streamUri.Host, streamUri.Port))
+			{
+				return;
+			}
+			using (var probe = new SimplyRtspClient(streamUri))
+			{
+				ModifyStorage(fqdn, new JObject
+				{
+					["is_rtsp_auth_success"] = probe.TryOpenRtsp(),
+					["json_last_update_timestamp"] = CameraDescription.GetCurrentTimestampString()
+				});
 			}
 		}
 	}

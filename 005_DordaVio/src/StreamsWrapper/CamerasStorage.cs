@@ -188,9 +188,8 @@ namespace DordaVio.StreamsWrapper
 		{
 			lock (_globalLock)
 			{
-				// Lists fqdns through the ip index, so a camera whose ip key was overwritten by
-				// another is left out.
-				return _ipToPlaceMap.Values.ToArray();
+				// Lists every camera, including those that share an ip address with another.
+				return _cameraStorage.Keys.ToArray();
 			}
 		}
 
