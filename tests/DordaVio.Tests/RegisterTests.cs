@@ -58,6 +58,7 @@ namespace DordaVio.Tests
         public void ForcedPollBringsMonitoringIntoTheRegister()
         {
             _setup.Pak.DiskFreeGb = 16;
+            _setup.Register.AddOnvifCameraByUrl("rtsp://u:p@localhost/named", "By host name");
             _setup.Register.ForceMetaPoll();
             DeviceSetup.WaitFor(() => _setup.Register.GetCameraDescriptionByFqdn("pak-21").DiskFreeSpacePercent == 25, 5000);
             Assert.True(_setup.Register.GetCameraDescriptionByFqdn("pak-21").IsMonitoringAccessible);

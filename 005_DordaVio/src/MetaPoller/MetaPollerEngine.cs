@@ -81,7 +81,8 @@ namespace DordaVio.MetaPoller
       lock (_metaWorkers)
       {
         // Need to add something?
-        foreach (var ip in ipList.Where(ip => !_metaWorkers.ContainsKey(ip)))
+        // A camera registered by host name (a URL added by hand) has no address to poll.
+        foreach (var ip in ipList.Where(ip => !_metaWorkers.ContainsKey(ip) && IPAddress.TryParse(ip, out _)))
         {
           addList.Add(ip);
         }
