@@ -86,18 +86,16 @@ namespace Netlib2
                 {
                     datagram = socket.Receive(ref source);
                 }
-                catch (SocketException)
+                catch (SocketException) when (socket.Client != null)
                 {
                     // Windows reports an unreachable earlier target on the next receive; the
                     // socket stays usable.
-                    if (socket.Client == null)
-                    {
-                        return;
-                    }
                     continue;
                 }
-                catch (ObjectDisposedException)
+                catch (Exception)
                 {
+                    // Closed (Mono may throw NullReferenceException from a socket closed under
+                    // the receive).
                     return;
                 }
                 if (datagram.Length < GuidLength)
