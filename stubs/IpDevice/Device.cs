@@ -160,7 +160,7 @@ namespace IpDevice
                 try
                 {
                     var s = client.GetStream();
-                    var head = ReadHead(s);
+                    var head = StreamServer.ReadHead(s);
                     if (head == null || head.Count == 0)
                         return;
                     var parts = head[0].Split(' ');
@@ -316,27 +316,6 @@ namespace IpDevice
             var bytes = Encoding.ASCII.GetBytes(text);
             s.Write(bytes, 0, bytes.Length);
             s.Flush();
-        }
-
-        private static List<string> ReadHead(Stream s)
-        {
-            var lines = new List<string>();
-            var line = new StringBuilder();
-            for (var b = s.ReadByte(); b >= 0; b = s.ReadByte())
-            {
-                if (b == '\r')
-                    continue;
-                if (b != '\n')
-                {
-                    line.Append((char) b);
-                    continue;
-                }
-                if (line.Length == 0)
-                    return lines;
-                lines.Add(line.ToString());
-                line.Clear();
-            }
-            return null;
         }
 
         public static int Main(string[] args)

@@ -184,7 +184,7 @@ namespace SpifServer
         }
 
         /// <summary>Reads header lines up to an empty line; null if the peer closed first.</summary>
-        private static List<string> ReadHead(Stream s, int firstByte = -1)
+        public static List<string> ReadHead(Stream s, int firstByte = -1)
         {
             var lines = new List<string>();
             var line = new StringBuilder();
