@@ -72,7 +72,7 @@ namespace RempackLib {
 			Start ();
 		}
 
-		void IDisposable.Dispose () {
+		public new void Dispose () {
 			base.Dispose ();
 			// The quit notice is sent after the thread has stopped.
 			SendQuitMessage ();

@@ -10,9 +10,7 @@ namespace RempackLib {
 		}
 
 		public static void Dispose () {
-			// Through IDisposable: that Dispose also sends the quit notice, NetlibThread's only stops
-			// the thread.
-			NetlibException.ExecuteNoException ( () => ( (IDisposable)LoggerNetbase.Instance () ).Dispose () );
+			NetlibException.ExecuteNoException ( () => LoggerNetbase.Instance ().Dispose () );
 		}
 
 		public static DateTime LastPongTimestamp () {
