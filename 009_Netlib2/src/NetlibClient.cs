@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
@@ -14,6 +15,7 @@ namespace Netlib2
     /// </summary>
     public class NetlibClient : IDisposable
     {
+        private static readonly ConcurrentDictionary<Type, Guid> TypeTags = new ConcurrentDictionary<Type, Guid>();
         private readonly INetlibLowLevelClient _transport = new NetlibUdpClient();
         private readonly Dictionary<Guid, KeyValuePair<Type, INetlibHandler>> _handlers =
             new Dictionary<Guid, KeyValuePair<Type, INetlibHandler>>();
@@ -62,14 +64,17 @@ namespace Netlib2
 
         /// <summary>
         /// The type's tag: Mono gives every type without a GuidAttribute the empty Guid, so the
-        /// tag is derived from the type's full name, the same on both ends.
+        /// tag is derived from the type's full name, the same on both ends; made once per type.
         /// </summary>
         private static Guid TypeGuid(Type type)
         {
-            using (var md5 = MD5.Create())
+            return TypeTags.GetOrAdd(type, t =>
             {
-                return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(type.FullName)));
-            }
+                using (var md5 = MD5.Create())
+                {
+                    return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(t.FullName)));
+                }
+            });
         }
 
         private void OnDataIncome(object sender, string sourceEndPoint, Guid incomeGuid, byte[] serialData)

@@ -102,7 +102,9 @@ namespace Netlib2
                 {
                     continue;
                 }
-                var guid = new Guid(datagram.Take(GuidLength).ToArray());
+                var tag = new byte[GuidLength];
+                Array.Copy(datagram, tag, GuidLength);
+                var guid = new Guid(tag);
                 var data = new byte[datagram.Length - GuidLength];
                 Array.Copy(datagram, GuidLength, data, 0, data.Length);
                 NetlibException.ExecuteNoException(() => OnDataIncome?.Invoke(this, source.ToString(), guid, data));
