@@ -95,21 +95,21 @@ namespace DordaVio.Advertizer
 			{
 				foreach (var fqdn in EnumerateFqdn())
 				{
-					if (GetCameraType(fqdn) != CameraDescription.DeviceType.Rtsp ||
+					var camera = GetCameraDescriptionByFqdn(fqdn);
+					if (camera?.CameraType != CameraDescription.DeviceType.Rtsp ||
 					    _lastRtspProbe.TryGetValue(fqdn, out var lastProbe) && DateTime.Now - lastProbe < RtspProbePeriod)
 					{
 						continue;
 					}
 					_lastRtspProbe[fqdn] = DateTime.Now;
-					NetlibException.ExecuteNoException(() => ProbeRtspCamera(fqdn));
+					NetlibException.ExecuteNoException(() => ProbeRtspCamera(fqdn, new Uri(camera.GetLiveUrlForStreamId(null))));
 				}
 				Thread.Sleep(1000);
 			}
 		}
 
-		private void ProbeRtspCamera(string fqdn)
+		private void ProbeRtspCamera(string fqdn, Uri streamUri)
 		{
-			var streamUri = new Uri(GetCameraJson(fqdn)["cameras_rtsp"]["stream_uri"].ToString());
 			if (!AdvertizerUtilities.TryOpenCamera(streamUri.Host, streamUri.Port))
 			{
 				return;

@@ -21,17 +21,13 @@ namespace DordaVio.Api2
         public static Stream_type StreamType { get; set; } = Stream_type.Main;
 
         private readonly NetworkCredential _credentials;
-        private readonly string _user;
-        private readonly string _password;
 
         public string BaseUrl { get; }
 
         private Api2Client(Uri baseUri, string user, string password)
         {
             BaseUrl = baseUri.ToString().TrimEnd('/');
-            _user = user ?? "";
-            _password = password ?? "";
-            _credentials = new NetworkCredential(_user, _password);
+            _credentials = new NetworkCredential(user ?? "", password ?? "");
         }
 
         public static Api2Client Instantiate(Uri baseUri, string user, string password)
@@ -52,7 +48,7 @@ namespace DordaVio.Api2
         {
             var uri = new Uri(BaseUrl);
             var account = withCredentials
-                ? Uri.EscapeDataString(_user) + ":" + Uri.EscapeDataString(_password) + "@"
+                ? Uri.EscapeDataString(_credentials.UserName) + ":" + Uri.EscapeDataString(_credentials.Password) + "@"
                 : "";
             return $"{uri.Scheme}://{account}{uri.Authority}{uri.AbsolutePath}/spif/{Uri.EscapeDataString(streamId)}" +
                    (from != null ? "?from=" + from : "");
