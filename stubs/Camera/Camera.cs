@@ -12,9 +12,9 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml;
+using SpifServer;
 
 namespace StandInCamera
 {
@@ -298,25 +298,7 @@ namespace StandInCamera
       {
         return authorization == "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(UserName + ":" + Password));
       }
-      if (!authorization.StartsWith("Digest ")) return false;
-
-      var fields = Regex.Matches(authorization, "(\\w+)=(?:\"([^\"]*)\"|([^\\s,]*))").Cast<Match>()
-        .ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Value);
-      string Field(string key) => fields.TryGetValue(key, out var value) ? value : "";
-      var ha1 = Md5(UserName + ":" + Realm + ":" + Password);
-      var ha2 = Md5(method + ":" + Field("uri"));
-      var expected = fields.ContainsKey("qop")
-        ? Md5(ha1 + ":" + _nonce + ":" + Field("nc") + ":" + Field("cnonce") + ":" + Field("qop") + ":" + ha2)
-        : Md5(ha1 + ":" + _nonce + ":" + ha2);
-      return Field("username") == UserName && Field("nonce") == _nonce && Field("response") == expected;
-    }
-
-    static string Md5(string text)
-    {
-      using (var md5 = MD5.Create())
-      {
-        return string.Concat(md5.ComputeHash(Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("x2")));
-      }
+      return StreamServer.IsDigestAuthorized(authorization, method, UserName, Password, Realm, _nonce);
     }
 
     static string ReadLine(Stream stream)

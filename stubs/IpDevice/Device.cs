@@ -22,7 +22,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -35,6 +34,7 @@ namespace IpDevice
     {
         private readonly TcpListener _listener;
         private readonly UdpClient _advertSocket;
+        private const string Realm = "ipdevice";
         private readonly string _nonce = Guid.NewGuid().ToString("N");
         private readonly Timer _advertTimer;
         private readonly object _lock = new object();
@@ -71,7 +71,7 @@ namespace IpDevice
             _advertTimer = new Timer(_ => SendAdvert());
         }
 
-        public static long UnixNow => (long) (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
+        public static long UnixNow => (long) StreamServer.UnixNow;
         public bool IsManualRecording => Interlocked.Read(ref _manualUntil) > UnixNow;
 
         public Device Start()
@@ -174,7 +174,7 @@ namespace IpDevice
                     if (User != null && !IsAuthorized(parts[0], head))
                     {
                         Respond(s, "401 Unauthorized", "text/plain", new byte[0],
-                            $"WWW-Authenticate: Digest realm=\"ipdevice\", nonce=\"{_nonce}\", qop=\"auth\", algorithm=MD5\r\n");
+                            $"WWW-Authenticate: Digest realm=\"{Realm}\", nonce=\"{_nonce}\", qop=\"auth\", algorithm=MD5\r\n");
                         return;
                     }
                     Handle(s, parts[0], parts[1], Encoding.UTF8.GetString(body));
@@ -280,23 +280,7 @@ namespace IpDevice
         private bool IsAuthorized(string method, List<string> head)
         {
             var header = head.FirstOrDefault(l => l.StartsWith("Authorization:", StringComparison.OrdinalIgnoreCase))?.Substring(14).Trim();
-            if (header == null || !header.StartsWith("Digest ", StringComparison.OrdinalIgnoreCase))
-                return false;
-            var p = Regex.Matches(header.Substring(7), @"(\w+)=(?:""([^""]*)""|([^,\s]*))").Cast<Match>()
-                .ToDictionary(x => x.Groups[1].Value.ToLowerInvariant(), x => x.Groups[2].Success ? x.Groups[2].Value : x.Groups[3].Value);
-            string Get(string key) => p.TryGetValue(key, out var v) ? v : "";
-            var ha1 = Md5($"{User}:{Get("realm")}:{Password}");
-            var ha2 = Md5($"{method}:{Get("uri")}");
-            var expected = Get("qop") == ""
-                ? Md5($"{ha1}:{Get("nonce")}:{ha2}")
-                : Md5($"{ha1}:{Get("nonce")}:{Get("nc")}:{Get("cnonce")}:{Get("qop")}:{ha2}");
-            return Get("username") == User && Get("nonce") == _nonce && Get("response") == expected;
-        }
-
-        private static string Md5(string text)
-        {
-            using (var md5 = MD5.Create())
-                return string.Concat(md5.ComputeHash(Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("x2")));
+            return StreamServer.IsDigestAuthorized(header, method, User, Password, Realm, _nonce);
         }
 
         private static void Json(Stream s, JToken json)

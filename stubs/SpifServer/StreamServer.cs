@@ -177,6 +177,32 @@ namespace SpifServer
                 Requests.Add(line);
         }
 
+        /// <summary>
+        /// True when an Authorization value "Digest ..." (MD5, with or without qop) answers the
+        /// challenge of this realm and nonce for the account. The other stand-in devices use it too.
+        /// </summary>
+        public static bool IsDigestAuthorized(string authorization, string method, string user, string password,
+            string realm, string nonce)
+        {
+            if (authorization == null || !authorization.StartsWith("Digest ", StringComparison.OrdinalIgnoreCase))
+                return false;
+            var fields = Regex.Matches(authorization.Substring(7), @"(\w+)=(?:""([^""]*)""|([^,\s]*))").Cast<Match>()
+                .ToDictionary(m => m.Groups[1].Value.ToLowerInvariant(), m => m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Value);
+            string Field(string key) => fields.TryGetValue(key, out var value) ? value : "";
+            var ha1 = Md5($"{user}:{realm}:{password}");
+            var ha2 = Md5($"{method}:{Field("uri")}");
+            var expected = Field("qop") == ""
+                ? Md5($"{ha1}:{nonce}:{ha2}")
+                : Md5($"{ha1}:{nonce}:{Field("nc")}:{Field("cnonce")}:{Field("qop")}:{ha2}");
+            return Field("username") == user && Field("nonce") == nonce && Field("response") == expected;
+        }
+
+        private static string Md5(string text)
+        {
+            using (var md5 = System.Security.Cryptography.MD5.Create())
+                return string.Concat(md5.ComputeHash(Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("x2")));
+        }
+
         private static void Write(Stream s, string text)
         {
             s.Write(Encoding.ASCII.GetBytes(text));
