@@ -142,12 +142,12 @@ namespace StandInCamera
         var stream = client.GetStream();
         while (true)
         {
-          var requestLine = ReadLine(stream);
-          if (requestLine == null) return;
-          if (requestLine.Length == 0) continue;
-          var parts = requestLine.Split(' ');
+          var head = StreamServer.ReadHead(stream);
+          if (head == null) return;
+          if (head.Count == 0) continue;
+          var parts = head[0].Split(' ');
           var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-          for (var line = ReadLine(stream); !string.IsNullOrEmpty(line); line = ReadLine(stream))
+          foreach (var line in head.Skip(1))
           {
             var colon = line.IndexOf(':');
             if (colon > 0) headers[line.Substring(0, colon).Trim()] = line.Substring(colon + 1).Trim();
@@ -299,17 +299,6 @@ namespace StandInCamera
         return authorization == "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(UserName + ":" + Password));
       }
       return StreamServer.IsDigestAuthorized(authorization, method, UserName, Password, Realm, _nonce);
-    }
-
-    static string ReadLine(Stream stream)
-    {
-      var line = new StringBuilder();
-      int b;
-      while ((b = stream.ReadByte()) >= 0 && b != '\n')
-      {
-        if (b != '\r') line.Append((char)b);
-      }
-      return b < 0 && line.Length == 0 ? null : line.ToString();
     }
 
     static void Write(Stream stream, string text)
