@@ -41,7 +41,6 @@ namespace melrilor20xx
         private readonly ArchiveCrawler _archiveCrawler;
         private readonly ExportsWorker _exportsWorker;
         private readonly LayoutsStorage _layoutsStorage = new LayoutsStorage();
-        private bool _isViolationsShown;
 
         public MainWindow()
         {
@@ -79,16 +78,8 @@ namespace melrilor20xx
 
         private void MainWindowClosing(object sender, CancelEventArgs e)
         {
+            // Layouts are flushed when they are edited or removed.
             HostLayout.FlushCamerasListToConfig();
-            try
-            {
-                _layoutsStorage.Flush();
-            }
-            catch (Exception ex)
-            {
-                LoggerCorewrap._LogDebug("Unable to save layouts: {0}", ex.Message);
-            }
-
             ShutdownTokenSource.Cancel();
             HostLayout.StopAllStreamsWithResume(true);
             ViolationsControlInstance.StopPlayback();
@@ -316,9 +307,8 @@ namespace melrilor20xx
             if (!Equals(e.Source, MainTabs))
                 return;
             var isViolationsShown = Equals(MainTabs.SelectedItem, ViolationsTab);
-            if (isViolationsShown == _isViolationsShown)
+            if (isViolationsShown == (ViolationsControlInstance.Visibility == Visibility.Visible))
                 return;
-            _isViolationsShown = isViolationsShown;
 
             VideoPage.Visibility = isViolationsShown ? Visibility.Collapsed : Visibility.Visible;
             ViolationsControlInstance.Visibility = isViolationsShown ? Visibility.Visible : Visibility.Collapsed;
