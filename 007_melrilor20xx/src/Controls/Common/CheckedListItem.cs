@@ -1,15 +1,13 @@
-using System.ComponentModel;
+using melrilor20xx.Prism;
 
 namespace melrilor20xx.Controls.Common
 {
     /// <summary>
     /// One row of a CheckListBox: the shown item, a tag for the caller and its check state.
     /// </summary>
-    public class CheckedListItem<T> : INotifyPropertyChanged
+    public class CheckedListItem<T> : BindableBase
     {
         private bool _isChecked;
-
-        public event PropertyChangedEventHandler PropertyChanged;
 
         public T Item { get; set; }
 
@@ -20,13 +18,7 @@ namespace melrilor20xx.Controls.Common
         public bool IsChecked
         {
             get => _isChecked;
-            set
-            {
-                if (_isChecked == value)
-                    return;
-                _isChecked = value;
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsChecked)));
-            }
+            set => SetProperty(ref _isChecked, value);
         }
     }
 }
