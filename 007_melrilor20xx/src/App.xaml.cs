@@ -13,7 +13,6 @@ using ConfigLib;
 using ZalneTo;
 using LoggerLib;
 using UiToolset.Video;
-using static LoggerLib.LoggerCorewrap;
 
 namespace melrilor20xx
 {
