@@ -47,27 +47,17 @@ namespace Discovery.Tests
             _refreshed = new Lazy<bool>(() =>
             {
                 // The search begun at start-up probed nobody; it ends by its timer.
-                WaitFor(() => !Register.IsOnvifUpdating, 40000);
+                Wait.For(() => !Register.IsOnvifUpdating, 40000);
                 (settings + "/NvtManager/ProbeAddresses")._CfgSet(Isapi.Address + "," + OnvifOnly.Address);
                 // Mono's Dispatcher.Invoke never returns: the call is queued and awaited.
                 var call = Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(Register.RefreshOnvif));
-                WaitFor(() => call.Status == DispatcherOperationStatus.Completed);
+                Wait.For(() => call.Status == DispatcherOperationStatus.Completed, 20000);
                 return Register.IsOnvifUpdating;
             });
         }
 
         /// <summary>RefreshOnvif once the start-up search is over; true when a new search began.</summary>
         public bool Refresh() => _refreshed.Value;
-
-        public static void WaitFor(Func<bool> condition, int timeoutMs = 20000)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                Assert.True(watch.ElapsedMilliseconds < timeoutMs, "timed out");
-                Thread.Sleep(100);
-            }
-        }
 
         public CameraDescription FindByPlace(string place)
         {

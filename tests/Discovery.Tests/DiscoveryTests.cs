@@ -19,7 +19,7 @@ namespace Discovery.Tests
         private void AssertRtspDevice(string fqdn, string place, string liveUrl)
         {
             var register = _setup.Register;
-            CameraSetup.WaitFor(() => register.GetCameraDescriptionByFqdn(fqdn) != null);
+            Wait.For(() => register.GetCameraDescriptionByFqdn(fqdn) != null, 20000);
             var camera = register.GetCameraDescriptionByFqdn(fqdn);
             Assert.Equal(CameraDescription.DeviceType.Rtsp, camera.CameraType);
             Assert.Equal(place, (string)camera.GrabberDescription["place"]);
@@ -40,7 +40,7 @@ namespace Discovery.Tests
             Assert.True(_setup.Refresh());
             var camera = _setup.OnvifOnly;
             AssertRtspDevice(camera.SerialNumber, "Camera " + camera.Address, $"rtsp://admin:s3cret@{camera.Address}:554/Streaming/Channels/101");
-            CameraSetup.WaitFor(() => !_setup.Register.IsOnvifUpdating, 35000);
+            Wait.For(() => !_setup.Register.IsOnvifUpdating, 35000);
         }
 
         [Theory]
@@ -68,9 +68,9 @@ namespace Discovery.Tests
         {
             _setup.Register.AddOnvifCameraByUrl("rtsp://admin:s3cret@127.0.0.61/Streaming/Channels/101", "Right");
             _setup.Register.AddOnvifCameraByUrl("rtsp://admin:wrong@127.0.0.61/Streaming/Channels/101", "Wrong");
-            CameraSetup.WaitFor(() => _setup.FindByPlace("Right").IsRtspAuthSuccess);
+            Wait.For(() => _setup.FindByPlace("Right").IsRtspAuthSuccess, 20000);
             var wrong = _setup.FindByPlace("Wrong");
-            CameraSetup.WaitFor(() => _setup.Register.GetCameraJson(wrong.Fqdn).ContainsKey("is_rtsp_auth_success"));
+            Wait.For(() => _setup.Register.GetCameraJson(wrong.Fqdn).ContainsKey("is_rtsp_auth_success"), 20000);
             Assert.False(_setup.FindByPlace("Wrong").IsRtspAuthSuccess);
             Assert.False(_setup.FindByPlace("Wrong").IsOffline);
         }

@@ -68,7 +68,7 @@ namespace DordaVio.Tests
             Pak = StartDevice(21);
             Pak.StoreMinutes(PakMinutesFrom, 3);
             Register = StreamsWrapper.StreamsWrapper.Instance(new NetworkCredential(User, Password));
-            WaitFor(() => Register.GetCameraDescriptionByFqdn("pak-21") != null);
+            Wait.For(() => Register.GetCameraDescriptionByFqdn("pak-21") != null);
         }
 
         private static JObject Rtsp(string fqdn, string ip, string now)
@@ -89,16 +89,6 @@ namespace DordaVio.Tests
                 User = User, Password = Password, AdvertEvery = TimeSpan.FromSeconds(1),
                 AdvertTo = new IPEndPoint(IPAddress.Loopback, AdvertPort)
             }.Start();
-        }
-
-        public static void WaitFor(Func<bool> condition, int timeoutMs = 15000)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                Assert.True(watch.ElapsedMilliseconds < timeoutMs, "timed out");
-                Thread.Sleep(100);
-            }
         }
 
         public void Dispose()

@@ -37,12 +37,12 @@ namespace DordaVio.Tests
             await Switch();
             Assert.True(_setup.Pak.IsManualRecording);
             Assert.Equal(12 * 3600, (int)_setup.Pak.Meta["manualRecording"]["end"] - (int)_setup.Pak.Meta["manualRecording"]["begin"]);
-            DeviceSetup.WaitFor(() => Recorded == CameraDescription.RecordMode.Manual, 5000);
+            Wait.For(() => Recorded == CameraDescription.RecordMode.Manual, 5000);
 
             await Switch();
             Assert.False(_setup.Pak.IsManualRecording);
             Assert.Equal(JTokenType.Null, _setup.Pak.Meta["manualRecording"].Type);
-            DeviceSetup.WaitFor(() => Recorded == CameraDescription.RecordMode.None, 5000);
+            Wait.For(() => Recorded == CameraDescription.RecordMode.None, 5000);
         }
 
         [Fact]
@@ -53,7 +53,7 @@ namespace DordaVio.Tests
             {
                 var switching = SwitchHelper.InvertRecordingStateAsync("pak-21");
                 Form box = null;
-                DeviceSetup.WaitFor(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault()) != null, 10000);
+                Wait.For(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault()) != null, 10000);
                 Assert.Equal("Ошибка старта записи", box.Text);
                 box.Invoke((Action)box.Close);
                 await switching;
@@ -73,7 +73,7 @@ namespace DordaVio.Tests
             var lastLocal = firstLocal.AddMinutes(4);
             var device = DeviceSetup.StartDevice(23);
             device.StoreMinutes(first, 5);
-            DeviceSetup.WaitFor(() => Crawler.Instance().IsArchivePresentAtMoment(lastLocal.AddSeconds(30), "pak-23"));
+            Wait.For(() => Crawler.Instance().IsArchivePresentAtMoment(lastLocal.AddSeconds(30), "pak-23"));
 
             Crawler crawler = Crawler.Instance();
             Assert.False(crawler.IsArchivePresentAtMoment(lastLocal.AddMinutes(1), "pak-23"));
@@ -97,9 +97,9 @@ namespace DordaVio.Tests
             using (var device = DeviceSetup.StartDevice(24))
             {
                 device.StoreMinutes(first, 2);
-                DeviceSetup.WaitFor(() => Crawler.Instance().IsArchivePresentAtMoment(firstLocal, "pak-24"));
+                Wait.For(() => Crawler.Instance().IsArchivePresentAtMoment(firstLocal, "pak-24"));
                 device.Cleanup();
-                DeviceSetup.WaitFor(() => !Crawler.Instance().IsArchivePresentAtMoment(firstLocal, "pak-24"));
+                Wait.For(() => !Crawler.Instance().IsArchivePresentAtMoment(firstLocal, "pak-24"));
                 Crawler.Instance().Dispose();
             }
             Assert.False(Crawler.Instance().IsArchivePresentAtMoment(firstLocal, "pak-24"));

@@ -40,7 +40,7 @@ namespace DordaVio.Tests
             Assert.False(register.IsCameraPresent("127.0.0.27"));
             Assert.Null(register.GetCameraDescriptionByFqdn("cam-old"));
 
-            DeviceSetup.WaitFor(() =>
+            Wait.For(() =>
             {
                 var saved = File.ReadAllText(DeviceSetup.RegisterFile);
                 return saved.Contains("Front gate") && saved.Contains("\"pak-21\"") && !saved.Contains("cam-old");
@@ -48,9 +48,9 @@ namespace DordaVio.Tests
 
             using (var gone = DeviceSetup.StartDevice(22))
             {
-                DeviceSetup.WaitFor(() => register.GetCameraDescriptionByFqdn("pak-22")?.IsOffline == false);
+                Wait.For(() => register.GetCameraDescriptionByFqdn("pak-22")?.IsOffline == false);
             }
-            DeviceSetup.WaitFor(() => register.GetCameraDescriptionByFqdn("pak-22").IsOffline, 6000);
+            Wait.For(() => register.GetCameraDescriptionByFqdn("pak-22").IsOffline, 6000);
             Assert.False(register.GetCameraDescriptionByFqdn("pak-21").IsOffline);
         }
 
@@ -60,7 +60,7 @@ namespace DordaVio.Tests
             _setup.Pak.DiskFreeGb = 16;
             _setup.Register.AddOnvifCameraByUrl("rtsp://u:p@localhost/named", "By host name");
             _setup.Register.ForceMetaPoll();
-            DeviceSetup.WaitFor(() => _setup.Register.GetCameraDescriptionByFqdn("pak-21").DiskFreeSpacePercent == 25, 5000);
+            Wait.For(() => _setup.Register.GetCameraDescriptionByFqdn("pak-21").DiskFreeSpacePercent == 25, 5000);
             Assert.True(_setup.Register.GetCameraDescriptionByFqdn("pak-21").IsMonitoringAccessible);
         }
 

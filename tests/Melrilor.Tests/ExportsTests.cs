@@ -39,7 +39,7 @@ namespace Melrilor.Tests
 
         private static void RunUntilQueueIsEmpty(ExportsWorker worker)
         {
-            Setup.WaitFor(() =>
+            Wait.For(() =>
             {
                 Program.Call(worker, "CheckTasksState");
                 return Directory.GetFiles(Setup.QueueFolder).Length == 0;
@@ -55,7 +55,7 @@ namespace Melrilor.Tests
             File.WriteAllBytes(ClipFile, clip);
             var from = Setup.ArchiveFrom.AddMinutes(-10);
             var to = from.AddHours(2).AddSeconds(-1);
-            Setup.WaitFor(() => ArchiveCrawler.Instance().FormatPeriodForStream("pak-43", "pak-43-main", from, to).Count > 0);
+            Wait.For(() => ArchiveCrawler.Instance().FormatPeriodForStream("pak-43", "pak-43-main", from, to).Count > 0);
             var target = Path.Combine(Setup.WorkDir, "export-2h");
 
             var worker = Export(from, to, target, "pak-43", "usb-42");
@@ -88,7 +88,7 @@ namespace Melrilor.Tests
             var worker = Export(from, from.AddMinutes(50), target, "usb-42");
             RunUntilQueueIsEmpty(worker);
 
-            Setup.WaitFor(() => File.Exists(Path.Combine(target, "export_fail.txt")) &&
+            Wait.For(() => File.Exists(Path.Combine(target, "export_fail.txt")) &&
                                 Count(File.ReadAllText(Path.Combine(target, "export_fail.txt")), "завершился ошибкой") == 1);
             Assert.Equal(2, _setup.Files.Requests.Skip(asked).Count(r => r == "/export/usb-42-cam1"));
             Assert.Empty(Directory.GetFiles(target, "*.mp4", SearchOption.AllDirectories));

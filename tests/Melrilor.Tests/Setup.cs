@@ -126,7 +126,7 @@ namespace Melrilor.Tests
             }.Start();
             Pak.StoreMinutes(new DateTimeOffset(ArchiveFrom).ToUnixTimeSeconds(), 3);
             Register = StreamsWrapper.Instance(new NetworkCredential(DeviceUser, DevicePassword));
-            WaitFor(() => Register.GetCameraDescriptionByFqdn("pak-43") != null);
+            Wait.For(() => Register.GetCameraDescriptionByFqdn("pak-43") != null);
         }
 
         /// <summary>One stream's record of an archive map file: uid header, then a bit per minute of the year.</summary>
@@ -140,16 +140,6 @@ namespace Melrilor.Tests
             for (var i = first; i < first + minutes; i++)
                 record[256 + i / 8] |= (byte) (1 << i % 8);
             return record;
-        }
-
-        public static void WaitFor(Func<bool> condition, int timeoutMs = 15000)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                Assert.True(watch.ElapsedMilliseconds < timeoutMs, "timed out");
-                System.Threading.Thread.Sleep(100);
-            }
         }
 
         /// <summary>Runs this thread's dispatcher (the program's DispatcherTimers) until the condition holds.</summary>

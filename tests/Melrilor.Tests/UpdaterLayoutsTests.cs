@@ -30,7 +30,7 @@ namespace Melrilor.Tests
             {
                 File.WriteAllText("version", installedVersion + "\n");
                 var updater = Activator.CreateInstance(UpdaterCore);
-                Setup.WaitFor(() => (bool) Program.Get(updater, "IsUpdaterInitialized"), 10000);
+                Wait.For(() => (bool) Program.Get(updater, "IsUpdaterInitialized"), 10000);
                 return updater;
             }
             finally
