@@ -114,9 +114,9 @@ namespace LoggerLib
 			// "??" matches exactly two characters, like the "D2" suffix written below.
 			var nextAvailableFilename = $"{fileNameWithoutExtension}_??{fileNameExtension}";
 
-			var files = Directory.EnumerateFiles($"{folderName}", nextAvailableFilename).ToList();
+			var files = Directory.EnumerateFiles($"{folderName}", nextAvailableFilename).OrderBy(file => file).ToList();
 
-			// Drops entries from the end of the enumerated list until one slot is free for the
+			// Drops entries from the end of the name-ordered list (the oldest copies) until one slot is free for the
 			// current file.
 			while (files.Count >= LoggerSettings.MaxRotatedLogsCount)
 			{

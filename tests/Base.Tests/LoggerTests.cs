@@ -59,8 +59,8 @@ namespace Base.Tests
         public void FlushRotatesAFullLogIntoNumberedFiles()
         {
             LoggerSettings.RotateLogAfterSizeBytes = 1;
-            LoggerSettings.MaxRotatedLogsCount = 2;
-            foreach (var text in new[] { "first", "second", "third" })
+            LoggerSettings.MaxRotatedLogsCount = 3;
+            foreach (var text in new[] { "first", "second", "third", "fourth", "fifth" })
             {
                 text._Log();
                 Assert.True(Out.WaitFor(() =>
@@ -69,8 +69,10 @@ namespace Base.Tests
                     return File.Exists(Out.File("xunit.console_01.log")) && Out.Read("xunit.console_01.log").Contains(text);
                 }));
             }
-            Assert.Contains("second", Out.Read("xunit.console_02.log"));
-            Assert.False(File.Exists(Out.File("xunit.console_03.log")));
+            // the oldest copy is the one dropped: _01 holds the last round, _02 the one before, and so on
+            Assert.Contains("fourth", Out.Read("xunit.console_02.log"));
+            Assert.Contains("third", Out.Read("xunit.console_03.log"));
+            Assert.False(File.Exists(Out.File("xunit.console_04.log")));
         }
     }
 }
