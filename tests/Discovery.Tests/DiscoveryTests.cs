@@ -50,8 +50,11 @@ namespace Discovery.Tests
         {
             Assert.True(new SimplyRtspClient(new Uri($"rtsp://admin:s3cret@{host}/Streaming/Channels/101")).TryOpenRtsp());
             var watch = Stopwatch.StartNew();
-            Assert.False(new SimplyRtspClient(new Uri($"rtsp://admin:wrong@{host}/Streaming/Channels/101")).TryOpenRtsp());
-            Assert.True(watch.Elapsed < SimplyRtspClient.RtspProbeTimeout, "a rejected login ends the probe");
+            foreach (var account in new[] { "admin:wrong@", "", "admin@" })
+            {
+                Assert.False(new SimplyRtspClient(new Uri($"rtsp://{account}{host}/Streaming/Channels/101")).TryOpenRtsp());
+            }
+            Assert.True(watch.Elapsed < SimplyRtspClient.RtspProbeTimeout, "a rejected login, or a refusal with no account to answer it, ends the probe");
         }
 
         [Fact]

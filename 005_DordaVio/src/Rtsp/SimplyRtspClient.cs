@@ -108,9 +108,10 @@ namespace DordaVio.Rtsp
 				if (!message.IsOk)
 				{
 					Console.WriteLine(@"Got Error in RTSP Reply " + message.ReturnCode + @" " + message.ReturnMessage);
-					// A 401 after credentials were already sent means the login was rejected, so
-					// the wait ends with failure.
-					if (message.ReturnCode == 401 && _credentialsSent)
+					// A 401 after credentials were already sent means the login was rejected, and one
+					// with no account to answer it is a refusal too, so the wait ends with failure.
+					if (message.ReturnCode == 401
+						&& (_credentialsSent || string.IsNullOrEmpty(_userName) || string.IsNullOrEmpty(_password)))
 					{
 						_isAuthFinished.Set();
 						return;
@@ -166,8 +167,8 @@ namespace DordaVio.Rtsp
 
 					if (sender is RtspListener listener)
 					{
-						// When AddAuthorization adds nothing, the request is resent as is and the
-						// wait runs to the timeout.
+						// A 401 with no realm or nonce to answer adds nothing, and the request is
+						// resent as is.
 						listener.SendMessage(newMessage);
 					}
 					else
