@@ -42,7 +42,7 @@ namespace CentralUnit
                 {
                     return 1;
                 }
-                module.Text.Log();
+                "{0}".Log(module.Text);
                 "runs".CfgSet("runs".CfgGetInt(0) + 1);
                 Console.WriteLine("runs = {0}", "runs".CfgGetInt());
                 // The log line leaves with the logger thread's next round (every 50 ms).

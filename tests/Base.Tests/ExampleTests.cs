@@ -45,12 +45,12 @@ namespace Base.Tests
                 try
                 {
                     Assert.True(Out.WaitFor(() => Shows(central, "Central unit listening on 127.0.0.3:1001")));
-                    using (var client = Run("--host 127.0.0.3 --text hello", module))
+                    using (var client = Run("--host 127.0.0.3 --text \"door {0} opened\"", module))
                     {
                         Assert.True(client.WaitForExit(30000));
                         Assert.Equal(0, client.ExitCode);
                         Assert.True(Out.WaitFor(() => Shows(module, "runs = 1")));
-                        Assert.True(Out.WaitFor(() => Shows(central, "log: hello") && Shows(central, $"module {client.Id} quit")));
+                        Assert.True(Out.WaitFor(() => Shows(central, "log: door {0} opened") && Shows(central, $"module {client.Id} quit")));
                     }
                 }
                 finally
@@ -61,7 +61,7 @@ namespace Base.Tests
             }
             var saved = JObject.Parse(File.ReadAllText(Out.File("CentralUnit.json")));
             Assert.Equal(1, (int) saved["CentralUnit"]["ExampleModule"]["runs"]);
-            Assert.Contains("CentralUnit.exe.ExampleModule.Main: hello", File.ReadAllText(Out.File("CentralUnit.log")));
+            Assert.Contains("CentralUnit.exe.ExampleModule.Main: door {0} opened", File.ReadAllText(Out.File("CentralUnit.log")));
         }
     }
 }
