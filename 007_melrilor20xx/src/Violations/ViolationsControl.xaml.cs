@@ -36,6 +36,8 @@ public partial class ViolationsControl
     public ViolationsControl() {
         InitializeComponent();
         ViolationsPauseButton.Click += (button, e) => ViolationsStopButtonClick(button);
+        ViolationsRewindButton.Click += (button, e) => ViolationsRewindButtonClick(button);
+        ViolationsForwardButton.Click += (button, e) => ViolationsForwardButtonClick(button);
         SyncViolations.OnUpdated += SyncViolationsOnOnUpdated;
     }
 
@@ -494,9 +496,9 @@ public partial class ViolationsControl
             return;
         }
         _lastViolationsNavButtonTimestamp += TimeSpan.FromSeconds(ConfigCorewrap._CfgGetInt("FastForwardStepSeconds", 5 * 60));
-        // Forward playback only restarts when the last render position is over two minutes old,
-        // keeping it out of the most recent archive.
-        if (_lastNavButtonTimestamp + TimeSpan.FromSeconds(120) < DateTime.Now) {
+        // Forward playback only restarts when the last render position (UTC) is over two minutes
+        // old, keeping it out of the most recent archive.
+        if (_lastNavButtonTimestamp + TimeSpan.FromSeconds(120) < DateTime.UtcNow) {
             StartViolationsArchivePlayback(_lastViolationsNavButtonTimestamp);
         }
     }

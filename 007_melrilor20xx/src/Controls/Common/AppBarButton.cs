@@ -10,7 +10,9 @@ namespace melrilor20xx.Controls.Common
         public enum IconType
         {
             Play,
-            Pause
+            Pause,
+            Rewind,
+            Forward
         }
 
         private IconType _icon;
@@ -21,7 +23,13 @@ namespace melrilor20xx.Controls.Common
             set
             {
                 _icon = value;
-                Content = value == IconType.Play ? "\u25B6" : "\u23F8";
+                Content = value switch
+                {
+                    IconType.Play => "\u25B6",
+                    IconType.Pause => "\u23F8",
+                    IconType.Rewind => "\u23EA",
+                    _ => "\u23E9"
+                };
             }
         }
 
