@@ -46,10 +46,18 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
 
         public abstract CommonFileDialogResult ShowDialog(Window owner);
 
-        protected static CommonFileDialogResult ToResult(bool? shown) =>
-            shown == true ? CommonFileDialogResult.Ok : CommonFileDialogResult.Cancel;
-
-        protected string FilterString => string.Join("|", Filters.Select(filter => filter.ToFilterString()));
+        /// <summary>Shows a WPF file dialog with this dialog's checks and filters; keeps the chosen name.</summary>
+        protected CommonFileDialogResult ShowFileDialog(Microsoft.Win32.FileDialog dialog, Window owner)
+        {
+            dialog.CheckFileExists = EnsureFileExists;
+            dialog.CheckPathExists = EnsurePathExists;
+            dialog.ValidateNames = EnsureValidNames;
+            dialog.Filter = string.Join("|", Filters.Select(filter => filter.ToFilterString()));
+            if (dialog.ShowDialog(owner) != true)
+                return CommonFileDialogResult.Cancel;
+            FileName = dialog.FileName;
+            return CommonFileDialogResult.Ok;
+        }
 
         public void Dispose()
         {
@@ -75,18 +83,7 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
                 }
             }
 
-            var open = new Microsoft.Win32.OpenFileDialog
-            {
-                Multiselect = Multiselect,
-                CheckFileExists = EnsureFileExists,
-                CheckPathExists = EnsurePathExists,
-                ValidateNames = EnsureValidNames,
-                Filter = FilterString
-            };
-            var result = ToResult(open.ShowDialog(owner));
-            if (result == CommonFileDialogResult.Ok)
-                FileName = open.FileName;
-            return result;
+            return ShowFileDialog(new Microsoft.Win32.OpenFileDialog { Multiselect = Multiselect }, owner);
         }
 
         private class Win32Owner : System.Windows.Forms.IWin32Window
@@ -102,18 +99,7 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
 
         public override CommonFileDialogResult ShowDialog(Window owner)
         {
-            var save = new Microsoft.Win32.SaveFileDialog
-            {
-                FileName = DefaultFileName,
-                CheckFileExists = EnsureFileExists,
-                CheckPathExists = EnsurePathExists,
-                ValidateNames = EnsureValidNames,
-                Filter = FilterString
-            };
-            var result = ToResult(save.ShowDialog(owner));
-            if (result == CommonFileDialogResult.Ok)
-                FileName = save.FileName;
-            return result;
+            return ShowFileDialog(new Microsoft.Win32.SaveFileDialog { FileName = DefaultFileName }, owner);
         }
     }
 }
