@@ -362,8 +362,7 @@ namespace melrilor20xx.Violations
                     : "resolve_ppe"
             };
             // The loop repeats only after a 401 that renewed the account. Any other error, or a
-            // failed renewal, leaves the loop. A WebException that is not a protocol error escapes
-            // the loop unhandled.
+            // failed renewal, leaves the loop.
             while (true)
             {
                 try
@@ -398,6 +397,12 @@ namespace melrilor20xx.Violations
                                 MessageBoxButton.OK, MessageBoxImage.Error);
                             break;
                         }
+                    }
+                    else
+                    {
+                        MessageBox.Show($"Не получилось обновить статус нарушения: {ex.Message}", "Сетевая ошибка",
+                            MessageBoxButton.OK, MessageBoxImage.Error);
+                        break;
                     }
                 }
             }
