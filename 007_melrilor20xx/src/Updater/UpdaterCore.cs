@@ -166,6 +166,10 @@ namespace melrilor20xx.Updater
                             File.WriteAllText(Path.Combine(UPDATES_DIRECTORY, "runtoupdate"), fileName);
                         }
                     }
+                    catch (Exception e)
+                    {
+                        LoggerCorewrap._LogDebug(@"Error while storing update file: {0} at {1}", e.Message, e.StackTrace);
+                    }
                     finally
                     {
                         if (_fileService.FileExists(tempFilePath))
