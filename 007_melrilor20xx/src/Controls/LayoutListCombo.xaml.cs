@@ -46,8 +46,8 @@ namespace melrilor20xx.Controls
                         var snd = (ComboBox)sender;
                         _handleSelection = false;
                         // RemovedItems[0] is the previous selection, so putting it back undoes the
-                        // pick. When there was no previous selection this index is out of range.
-                        snd.SelectedItem = e.RemovedItems[0];
+                        // pick. When there was no previous selection, the pick is cleared.
+                        snd.SelectedItem = e.RemovedItems.Count > 0 ? e.RemovedItems[0] : null;
                         return;
                     }
                 }
