@@ -49,6 +49,7 @@ namespace melrilor20xx.Violations
             string password = PasswordBox.Password;
             // When neither option is checked, the ОГЭ profile (1) is used.
             int profileIndex = MELRILOR.IsChecked == true ? 0 : 1;
+            int previousProfileIndex = SyncClient.ProfileIndex;
 
             var owner = this;
 
@@ -56,8 +57,8 @@ namespace melrilor20xx.Violations
             {
                 try
                 {
-                    // The profile is switched before the test calls and stays switched even if
-                    // login fails.
+                    // The profile is switched before the test calls; each catch below switches it
+                    // back, so a failed login leaves the saved account's profile in use.
                     SyncClient.ProfileIndex = profileIndex;
                     SyncClient.GetCurrentPpe(userName, password);    // using user-name and password get PPE of current user from API
                     SyncClient.GetRemoteViolations(userName, password);
@@ -70,6 +71,7 @@ namespace melrilor20xx.Violations
                 }
                 catch (WebException ex)
                 {
+                    SyncClient.ProfileIndex = previousProfileIndex;
                     if (ex.Status == WebExceptionStatus.ProtocolError)
                     {
                         HttpWebResponse response = ex.Response as HttpWebResponse;
@@ -93,6 +95,7 @@ namespace melrilor20xx.Violations
                 }
                 catch (Exception ex)
                 {
+                    SyncClient.ProfileIndex = previousProfileIndex;
                     Dispatcher.Invoke(() => MessageBox.Show(owner, "Не получилось авторизоваться: " + ex.Message, "Общая ошибка", MessageBoxButton.OK,
                         MessageBoxImage.Hand));
                 }
