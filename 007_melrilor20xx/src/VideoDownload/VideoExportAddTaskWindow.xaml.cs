@@ -120,6 +120,7 @@ namespace melrilor20xx.VideoDownload
         protected override void OnClosing(CancelEventArgs e)
         {
             _exportsWorker.OnInfoFileUpdated -= ExportsWorkerOnInfoFileUpdated;
+            _exportsWorker.OnProgressUpdated -= ExportsWorkerOnOnProgressUpdated;
 
             base.OnClosing(e);
         }
