@@ -33,8 +33,8 @@ namespace melrilor20xx
         public static CancellationToken GlobalShutdownToken => ShutdownTokenSource.Token;
 
         /// <summary>
-        /// Built-in layouts: square grids of percent rectangles; Parse takes the first value of each as
-        /// the left offset.
+        /// Built-in layouts: square grids, row by row, as the "top,left,width,height" percent
+        /// rectangles that Parse reads.
         /// </summary>
         private static readonly int[] GridSizes = { 1, 2, 3, 4 };
 
@@ -168,7 +168,7 @@ namespace melrilor20xx
             foreach (var size in GridSizes)
             {
                 var cells = Enumerable.Range(0, size * size).Select(i => string.Format(CultureInfo.InvariantCulture,
-                    "{0},{1},{2},{2}", 100.0 * (i % size) / size, 100.0 * (i / size) / size, 100.0 / size));
+                    "{0},{1},{2},{2}", 100.0 * (i / size) / size, 100.0 * (i % size) / size, 100.0 / size));
                 LayoutCombo.Items.Add(new LayoutListItem
                 {
                     Text = $"{size} x {size}",

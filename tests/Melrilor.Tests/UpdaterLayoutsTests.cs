@@ -86,7 +86,7 @@ namespace Melrilor.Tests
             File.Delete(LayoutsStorage.LayoutsStorageFileName);
             var layouts = new LayoutsStorage();
             Assert.Empty(layouts.LayoutDescriptions);
-            layouts.LayoutDescriptions.Add(new LayoutDescription { Name = "Две камеры", Description = "0,0,50,100;50,0,50,100", CameraUris = new[] { "usb-42-cam1", "pak-43-main" } });
+            layouts.LayoutDescriptions.Add(new LayoutDescription { Name = "Две камеры", Description = "0,0,50,100;0,50,50,100", CameraUris = new[] { "usb-42-cam1", "pak-43-main" } });
             layouts.LayoutDescriptions.Add(new LayoutDescription { Name = "Зал", Description = "0,0,100,100", CameraUris = new[] { "pak-43-main" } });
             layouts.RemoveByName("Две камеры");
             layouts.Flush();

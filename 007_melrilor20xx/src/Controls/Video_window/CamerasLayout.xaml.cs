@@ -138,14 +138,14 @@ namespace melrilor20xx.Controls.Video_window
                     throw new Exception("Invalid windows description in layout being parsed");
                 }
 
-                // Each window is "top,left,width,height" in percent. The first value goes into
-                // Rect.X, which the resize code reads as Left.
+                // Each window is "top,left,width,height" in percent. Left goes into Rect.X and
+                // top into Rect.Y, which the resize code reads as Left and Top.
                 float top = float.Parse(windowData[0], CultureInfo.InvariantCulture);
                 float left = float.Parse(windowData[1], CultureInfo.InvariantCulture);
                 float width = float.Parse(windowData[2], CultureInfo.InvariantCulture);
                 float height = float.Parse(windowData[3], CultureInfo.InvariantCulture);
 
-                _viewportsPositions[viewportId] = new Rect(top, left, width, height);
+                _viewportsPositions[viewportId] = new Rect(left, top, width, height);
                 viewportId++;
             }
 
