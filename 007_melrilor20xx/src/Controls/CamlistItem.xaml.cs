@@ -134,6 +134,11 @@ namespace melrilor20xx.Controls
             else // videomodules
             {
                 // Shown again because the same item may have been an IP camera earlier.
+                TitleGrid.ColumnDefinitions[2].Width = new GridLength(20);
+                TitleGrid.ColumnDefinitions[3].Width = new GridLength(20);
+                TitleGrid.ColumnDefinitions[4].Width = new GridLength(20);
+                PakMode.Visibility = Visibility.Visible;
+                RecordBlock.Visibility = Visibility.Visible;
                 RecordLed.Visibility = Visibility.Visible;
                 BroadcastLed.Visibility = Visibility.Visible;
                 ErrorLed.Visibility = Visibility.Visible;
