@@ -213,9 +213,9 @@ namespace melrilor20xx.Controls.Navigation
       var timeCoordinates = new DateTime(_timestampBegin.Year, _timestampBegin.Month, _timestampBegin.Day, _timestampBegin.Hour, _timestampBegin.Minute, _timestampBegin.Second);
       timeCoordinates = timeCoordinates.AddSeconds(timeCorrection);
       var stepInterval = new TimeSpan(0, 0, 0, 10);
-      // шкала
+      // шкала (more than 1000 ticks are not drawn, but the cursor below still is)
       if (timeStepCount > 1000)
-        return;
+        timeStepCount = 0;
       for (var i = 0; i < timeStepCount; i++)
       {
         leftOffset += stepPerTime;
