@@ -62,6 +62,7 @@ namespace melrilor20xx.Controls.Navigation
       if (CursorCatched)
         OnCursorChanged?.Invoke(this, _timestampCursor);
       CursorCatched = false;
+      ReleaseMouseCapture();
     }
     //----------------------------
     private void MoveCursor(double x)
@@ -86,6 +87,8 @@ namespace melrilor20xx.Controls.Navigation
     private void CatchCursor(double x, double y)
     {
       CursorCatched = true;
+      // Captured, so the button's release reaches OnMouseUp even outside the control.
+      CaptureMouse();
       // запоминаем точку в кординатах HUD где поймали курсор
       _catchPoint.X = x;
       _catchPoint.Y = y;
