@@ -478,8 +478,8 @@ public partial class ViolationsControl
     }
 
     private void ViolationsTrackBarCursorChanged(object sender, DateTime ts) {
-        _lastViolationsNavButtonTimestamp = ts;
-        // The timeline works in local time while playback expects UTC.
+        _lastViolationsNavButtonTimestamp = ts.ToUniversalTime();
+        // The timeline works in local time while playback, rewind and forward expect UTC.
         StartViolationsArchivePlayback(ts.ToUniversalTime());
     }
 
