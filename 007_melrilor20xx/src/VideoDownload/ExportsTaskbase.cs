@@ -483,8 +483,9 @@ namespace melrilor20xx.VideoDownload
         }
 
         /// <summary>
-        /// Runs on a thread-pool thread. It may try up to MaxDownloadRetries times and always
-        /// clears placeId from the in-progress list, so the place becomes free again.
+        /// Runs on a thread-pool thread. It may try up to MaxDownloadRetries times and, unless
+        /// global shutdown cut it, clears placeId from the in-progress list, so the place becomes
+        /// free again.
         /// </summary>
         private void SingleDownloadTask(string taskFileName, string placeId, string downloadUrl, string storeFolder, string placeInfo)
         {
@@ -548,7 +549,9 @@ namespace melrilor20xx.VideoDownload
                 }
                 retryCount++;
             }
-            if (!operationSuccess)
+            // A download cut by global shutdown keeps its .download file, which the next session
+            // queues again.
+            if (!operationSuccess && !StreamsWrapper.Instance().GlobalShutdownToken.IsCancellationRequested)
             {
                 File.Delete(Path.GetDirectoryName(taskFileName) + "/" + Path.GetFileNameWithoutExtension(taskFileName) + ".download");
                 lock (_downListLock)
