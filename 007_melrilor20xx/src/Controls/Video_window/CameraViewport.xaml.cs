@@ -485,10 +485,10 @@ public partial class CameraViewport : UserControl
                 {
                     if (_isArchiveRequested)
                     {
-                        bool isVkArchiveReady = ArchiveCrawler.Instance().IsArchivePresentAtMoment(timestampFrom.ToLocalTime(), PlaceId);
+                        bool isVkArchiveReady = ArchiveCrawler.Instance().IsArchivePresentAtMoment(timestampFrom.ToLocalTime(), instanceId);
 
                         LoggerCorewrap._LogDebug("Checking for VK archive present at moment {0} for place id {1}: {2}",
-                            new object[] { timestampFrom.ToLocalTime(), PlaceId, isVkArchiveReady });
+                            new object[] { timestampFrom.ToLocalTime(), instanceId, isVkArchiveReady });
 
                         isCameraReady = isVkArchiveReady;
                     }
