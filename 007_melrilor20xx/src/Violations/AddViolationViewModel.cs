@@ -110,7 +110,7 @@ namespace melrilor20xx.Violations
                 { "user_name",  "local_violation" },
                 { "channel_name", regionName + ", " + ppeCodeName + ", " + AudienceNumber },
                 { "channel_id", _streamId },
-                { "utc_offset", (DateTime.Now - DateTime.UtcNow).TotalMinutes },
+                { "utc_offset", TimeZoneInfo.Local.GetUtcOffset(_timestamp).TotalMinutes },
                 { "incident_type", incestType },
                 { "moderation_state", "new" },
                 { "moderator", "" },
