@@ -67,6 +67,8 @@ namespace melrilor20xx.Controls.Video_window
 		bool _isFirstRun = true;
         private void CamerasLayoutLoaded(object sender, RoutedEventArgs e)
         {
+            // Loaded may come more than once; the handler is kept once.
+            SystemEvents.PowerModeChanged -= SystemEventsOnPowerModeChanged;
             SystemEvents.PowerModeChanged += SystemEventsOnPowerModeChanged;
         }
 
