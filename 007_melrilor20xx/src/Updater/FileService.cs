@@ -66,7 +66,7 @@ namespace melrilor20xx.Updater
 
         public async Task CopyFileAsync(string sourcePath, Stream destinationStream, CancellationToken token)
         {
-            using (Stream source = File.Open(sourcePath, FileMode.Open))
+            using (Stream source = File.OpenRead(sourcePath))
             {
                 await source.CopyToAsync(destinationStream, DEFAULT_BUFFER_LENGTH, token);
             }
