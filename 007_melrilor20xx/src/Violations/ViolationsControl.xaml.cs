@@ -451,8 +451,9 @@ public partial class ViolationsControl
             }
 
             Services.ExportViolationService.ExportViolationsToFile(renderedViolations, selectedFileName);
-        } catch {
-            // ignored
+        } catch (Exception ex) {
+            MessageBox.Show("Не удалось выгрузить нарушения: " + ex.Message, "Ошибка экспорта",
+                            MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 

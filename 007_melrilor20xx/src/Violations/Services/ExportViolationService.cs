@@ -42,8 +42,7 @@ namespace melrilor20xx.Violations.Services
         }
 
         /// <summary>
-        /// Errors are logged and swallowed, so a caller cannot tell from this method whether the
-        /// file was written.
+        /// Errors are logged and thrown on, so the caller can tell the user the file was not written.
         /// </summary>
         public static void ExportViolationsToFile(IReadOnlyList<Model.ViolationData> violationDataList, string targetFileName)
         {
@@ -104,6 +103,7 @@ namespace melrilor20xx.Violations.Services
             catch (Exception ex)
             {
                 LoggerLib.LoggerCorewrap._LogDebug("Ошибка при создании файла excel: {0}", ex.Message);
+                throw;
             }
             finally
             {
