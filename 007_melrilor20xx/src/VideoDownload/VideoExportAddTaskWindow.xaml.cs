@@ -303,6 +303,7 @@ namespace melrilor20xx.VideoDownload
                 if (MessageBox.Show(@"Вы уверены, что хотите прервать экспорт видеозаписей?", @"Запрос подтверждения", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.No)
                     return;
 
+                var allDeleted = true;
                 foreach (var fileInfo in tasks)
                 {
                     try
@@ -311,7 +312,14 @@ namespace melrilor20xx.VideoDownload
                     }
                     catch
                     {
+                        allDeleted = false;
                     }
+                }
+
+                if (!allDeleted)
+                {
+                    MessageBox.Show(@"Не удалось прервать экспорт: часть заданий занята.", @"Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
                 }
 
                 if (!string.IsNullOrEmpty(_lastExportFolder))
