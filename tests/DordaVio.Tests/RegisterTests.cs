@@ -1,7 +1,12 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using ConfigLib;
 using DordaVio.Advertizer;
 using DordaVio.StreamsWrapper;
 using Xunit;
@@ -52,6 +57,31 @@ namespace DordaVio.Tests
             }
             Wait.For(() => register.GetCameraDescriptionByFqdn("pak-22").IsOffline, 6000);
             Assert.False(register.GetCameraDescriptionByFqdn("pak-21").IsOffline);
+        }
+
+        [Fact]
+        public void RegisterWhoseOnvifClientFailedToStartStillAnswersAndDisposes()
+        {
+            var settings = "/" + Path.GetFileNameWithoutExtension(Process.GetCurrentProcess().MainModule.ModuleName);
+            (settings + "/NvtManager/ProbeAddresses")._CfgSet("no address");
+            (settings + "/StreamsWrapper/AdvertizerBroadcastPort")._CfgSet(0);
+            (settings + "/StreamsWrapper/AdvertizerStorageFileName")._CfgSet(Path.Combine(DeviceSetup.WorkDir, "second.json"));
+            try
+            {
+                var making = Task.Run(() => new StreamsWrapper.StreamsWrapper(new NetworkCredential(DeviceSetup.User, DeviceSetup.Password)));
+                Form box = null;
+                Wait.For(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault()) != null, 10000);
+                box.Invoke((Action)box.Close);
+                var register = making.Result;
+                Assert.False(register.IsOnvifUpdating);
+                register.Dispose();
+            }
+            finally
+            {
+                (settings + "/NvtManager/ProbeAddresses")._CfgSet("");
+                (settings + "/StreamsWrapper/AdvertizerBroadcastPort")._CfgSet(DeviceSetup.AdvertPort);
+                (settings + "/StreamsWrapper/AdvertizerStorageFileName")._CfgSet(DeviceSetup.RegisterFile);
+            }
         }
 
         [Fact]

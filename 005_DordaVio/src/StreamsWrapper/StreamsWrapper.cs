@@ -68,15 +68,15 @@ namespace DordaVio.StreamsWrapper
 			}
 			catch (Exception e)
 			{
-				// A start failure is shown, not thrown, leaving _onvifClient possibly null for
-				// Dispose and IsOnvifUpdating.
+				// A start failure is shown, not thrown, leaving _onvifClient possibly null; the
+				// members that use it then do without it.
 				MessageBox.Show(e.Message + e.StackTrace, "StreamsWrapper constructor");
 			}
 		}
 
 		public override void Dispose()
 		{
-			_onvifClient.Dispose();
+			_onvifClient?.Dispose();
 			base.Dispose();
 		}
 
@@ -130,11 +130,11 @@ namespace DordaVio.StreamsWrapper
 			{ }
 		}
 
-		public bool IsOnvifUpdating => _onvifClient.IsUpdating();
+		public bool IsOnvifUpdating => _onvifClient?.IsUpdating() ?? false;
 
 		public void RefreshOnvif()
 		{
-			_onvifClient.StartSearch();
+			_onvifClient?.StartSearch();
 		}
 		public bool IsCameraPresent(string uri)
 		{
