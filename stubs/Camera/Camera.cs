@@ -1,7 +1,8 @@
 // Stub: a stand-in IP camera for runs and tests on this machine. On its own address (127.0.0.x, from the
 // command line or the caller) it answers a WS-Discovery Probe sent to it (UDP 3702), ISAPI device info
 // and channels and ONVIF SOAP (device and media services, UsernameToken digest) on HTTP port 80, and
-// RTSP DESCRIBE on port 554, with a Basic or Digest challenge for HTTP and RTSP.
+// RTSP DESCRIBE of its stream on port 554 (404 for another path), with a Basic or Digest challenge for
+// HTTP and RTSP.
 //   Camera.exe --address 127.0.0.21 --user admin --password secret [--auth basic|digest] [--no-isapi]
 //              [--serial SN] [--name "Channel name"]
 using System;
@@ -164,7 +165,7 @@ namespace StandInCamera
 
           headers.TryGetValue("Authorization", out var authorization);
           var reply = protocol.StartsWith("RTSP")
-            ? Rtsp(parts[0], authorization)
+            ? Rtsp(parts[0], parts[1], authorization)
             : Http(parts[0], parts[1], authorization, Encoding.UTF8.GetString(body));
           var bodyBytes = Encoding.UTF8.GetBytes(reply.Body ?? "");
           Write(stream, protocol + " " + reply.Status + "\r\n" +
@@ -186,11 +187,12 @@ namespace StandInCamera
 
     static readonly Reply Unauthorized = new Reply { Status = "401 Unauthorized" };
 
-    Reply Rtsp(string method, string authorization)
+    Reply Rtsp(string method, string uri, string authorization)
     {
       if (method == "OPTIONS") return new Reply();
       if (method != "DESCRIBE") return new Reply { Status = "405 Method Not Allowed" };
       if (!IsAuthorized(method, authorization)) return Unauthorized;
+      if (new Uri(uri).AbsolutePath != new Uri(StreamUri).AbsolutePath) return new Reply { Status = "404 Not Found" };
       return new Reply
       {
         ContentType = "application/sdp",

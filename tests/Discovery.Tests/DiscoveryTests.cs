@@ -54,7 +54,8 @@ namespace Discovery.Tests
             {
                 Assert.False(new SimplyRtspClient(new Uri($"rtsp://{account}{host}/Streaming/Channels/101")).TryOpenRtsp());
             }
-            Assert.True(watch.Elapsed < SimplyRtspClient.RtspProbeTimeout, "a rejected login, or a refusal with no account to answer it, ends the probe");
+            Assert.False(new SimplyRtspClient(new Uri($"rtsp://admin:s3cret@{host}/Streaming/Channels/999")).TryOpenRtsp());
+            Assert.True(watch.Elapsed < SimplyRtspClient.RtspProbeTimeout, "a rejected login, a refusal with no account to answer it, or an error reply ends the probe");
         }
 
         [Fact]

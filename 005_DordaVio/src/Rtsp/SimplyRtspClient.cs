@@ -164,11 +164,16 @@ namespace DordaVio.Rtsp
 					AddAuthorization(newMessage, _userName, _password, responseType, realmName,
 						nonce, _urlText);
 					_credentialsSent = newMessage.Headers.ContainsKey("Authorization");
+					// An error other than 401, or a 401 with no realm or nonce to answer, adds nothing;
+					// the same request would only get the same reply, so the wait ends with failure.
+					if (!_credentialsSent)
+					{
+						_isAuthFinished.Set();
+						return;
+					}
 
 					if (sender is RtspListener listener)
 					{
-						// A 401 with no realm or nonce to answer adds nothing, and the request is
-						// resent as is.
 						listener.SendMessage(newMessage);
 					}
 					else
