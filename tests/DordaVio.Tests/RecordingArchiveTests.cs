@@ -79,6 +79,7 @@ namespace DordaVio.Tests
             Assert.False(crawler.IsArchivePresentAtMoment(lastLocal.AddMinutes(1), "pak-23"));
             Assert.True(crawler.IsArchivePresentAtDate(lastLocal.Date));
             Assert.False(crawler.IsArchivePresentAtDate(lastLocal.Date.AddDays(1)));
+            Assert.False(crawler.IsArchivePresentAtDate(lastLocal.Date.AddYears(-1)));
             Assert.Equal(lastLocal, crawler.GetLastArchiveTimestamp());
             var period = Assert.Single(crawler.FormatPeriodForStream("pak-23", "pak-23-main", firstLocal.AddMinutes(2), lastLocal.AddHours(1)));
             Assert.Equal((firstLocal.AddMinutes(2), lastLocal), (period.From, period.To));

@@ -148,14 +148,14 @@ namespace DordaVio.ArchiveCrawler {
 
 			int periodStartByte= bytesOffset;
 			int periodEndByte= bytesOffset + BitmapSizeBytes;
-			int loopFrom= (int)( fromTimestamp - yearEnter ).TotalMinutes;
-			int loopTo= (int)( toTimestamp - yearEnter ).TotalMinutes;
-			// Out-of-range bounds fall back to the whole bitmap. The scan works on whole bytes, so
-			// minutes near the bounds within those bytes are also reported.
-			if ( loopFrom > 0 && loopFrom / 8 < BitmapSizeBytes ) {
+			int loopFrom= (int)Math.Min( Math.Max( ( fromTimestamp - yearEnter ).TotalMinutes, 0 ), BitmapSizeBytes * 8 );
+			int loopTo= (int)Math.Min( Math.Max( ( toTimestamp - yearEnter ).TotalMinutes, 0 ), BitmapSizeBytes * 8 );
+			// Bounds are cut to the bitmap, so a range outside it scans nothing. The scan works on
+			// whole bytes, so minutes near the bounds within those bytes are also reported.
+			if ( loopFrom > 0 ) {
 				periodStartByte+= loopFrom / 8;
 			}
-			if ( loopTo > loopFrom && loopTo > 0 && loopTo / 8 < BitmapSizeBytes ) {
+			if ( loopTo < BitmapSizeBytes * 8 ) {
 				periodEndByte= bytesOffset + loopTo / 8;
 			}
             for ( int i= periodStartByte; i < periodEndByte; i++ ) {
