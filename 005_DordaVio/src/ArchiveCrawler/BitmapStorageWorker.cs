@@ -67,9 +67,9 @@ namespace DordaVio.ArchiveCrawler {
 				return;
 			}
 			int index= 0;
-			// A trailing fragment shorter than one bitmap is ignored. Duplicate uids in the file
+			// A trailing fragment shorter than one record is ignored. Duplicate uids in the file
 			// make Add throw.
-			while ( FullBitmapChunk.Length - index >= BitmapSizeBytes ) {
+			while ( FullBitmapChunk.Length - index >= StreamUidLengthBytes + BitmapSizeBytes ) {
 				int streamUidLength= BitConverter.ToInt32( FullBitmapChunk, index );
 				string streamUid= Encoding.UTF8.GetString( FullBitmapChunk, index + 4, streamUidLength );
 				_streamIndexes.Add( streamUid, index + StreamUidLengthBytes );
