@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
+using System.Net;
 using DordaVio.Rtsp;
 using DordaVio.StreamsWrapper;
+using StandInCamera;
 using Xunit;
 
 namespace Discovery.Tests
@@ -56,6 +58,15 @@ namespace Discovery.Tests
             }
             Assert.False(new SimplyRtspClient(new Uri($"rtsp://admin:s3cret@{host}/Streaming/Channels/999")).TryOpenRtsp());
             Assert.True(watch.Elapsed < SimplyRtspClient.RtspProbeTimeout, "a rejected login, a refusal with no account to answer it, or an error reply ends the probe");
+        }
+
+        [Fact]
+        public void RtspProbeTakesAPlusInThePasswordAsWritten()
+        {
+            using (new Camera { Address = IPAddress.Parse("127.0.0.63"), UserName = "admin", Password = "s3c+ret", DigestAuth = true }.Start())
+            {
+                Assert.True(new SimplyRtspClient(new Uri("rtsp://admin:s3c+ret@127.0.0.63/Streaming/Channels/101")).TryOpenRtsp());
+            }
         }
 
         [Fact]

@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
-using System.Web;
 using ZalneTo;
 
 namespace DordaVio.Advertizer
@@ -45,8 +44,8 @@ namespace DordaVio.Advertizer
 				if (!string.IsNullOrEmpty(uri.UserInfo))
 				{
 					var account = uri.UserInfo.Split(':');
-					request.Credentials = new NetworkCredential(HttpUtility.UrlDecode(account[0]),
-						account.Length > 1 ? HttpUtility.UrlDecode(account[1]) : "");
+					request.Credentials = new NetworkCredential(Uri.UnescapeDataString(account[0]),
+						account.Length > 1 ? Uri.UnescapeDataString(account[1]) : "");
 				}
 				request.Timeout = RequestTimeoutMs;
 				using (var response = (HttpWebResponse)request.GetResponse())

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using System.Web;
 using LoggerLib;
 using Rtsp;
 using Rtsp.Messages;
@@ -46,10 +45,10 @@ namespace DordaVio.Rtsp
 				if (!string.IsNullOrEmpty(_url.UserInfo))
 				{
 					var userInfo = _url.UserInfo.Split(':');
-					_userName = HttpUtility.UrlDecode(userInfo[0]);
+					_userName = Uri.UnescapeDataString(userInfo[0]);
 					// A user info with no colon throws here and is logged, leaving the password
 					// null so no Authorization is added.
-					_password = HttpUtility.UrlDecode(userInfo[1]);
+					_password = Uri.UnescapeDataString(userInfo[1]);
 				}
 			}
 			catch

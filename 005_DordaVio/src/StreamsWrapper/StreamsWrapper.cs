@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Threading;
-using System.Web;
 using System.Windows.Forms;
 using DordaVio.Advertizer;
 using DordaVio.Onvif;
@@ -105,8 +104,8 @@ namespace DordaVio.StreamsWrapper
 				Host = https.Host,
 				IsUpdated = true,
 				LastUpdated = DateTime.Now,
-				Username = HttpUtility.UrlDecode(userInfo[0]),
-				Password = HttpUtility.UrlDecode(userInfo[1]),
+				Username = Uri.UnescapeDataString(userInfo[0]),
+				Password = Uri.UnescapeDataString(userInfo[1]),
 				SerialNumber = Guid.NewGuid().ToString(),
 				StreamUri = https.OriginalString,
 				Name = name,
