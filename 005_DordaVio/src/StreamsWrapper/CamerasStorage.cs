@@ -142,6 +142,7 @@ namespace DordaVio.StreamsWrapper
 		{
 			lock (_globalLock)
 			{
+				_ipToPlaceMap.Clear();
 				foreach (var item in _cameraStorage)
 				{
 					// If two cameras share an ip address, the one enumerated last wins.
@@ -363,8 +364,7 @@ namespace DordaVio.StreamsWrapper
 
 				if (updated)
 				{
-					// The description is rebuilt only on change; the ip index is rebuilt too, but
-					// old ip entries are never removed.
+					// The description is rebuilt only on change, and the ip index with it.
 					_cameraStorage[fqdn] = new CameraDescription((JObject) _jsonStorage[fqdn], _credentialsStorage);
 					ReindexIpAddresses();
 				}
@@ -417,6 +417,7 @@ namespace DordaVio.StreamsWrapper
 					}
 
 					_cameraStorage.Remove(fqdn);
+					ReindexIpAddresses();
 				}
 			}
 		}
