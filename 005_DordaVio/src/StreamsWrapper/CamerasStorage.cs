@@ -178,11 +178,14 @@ namespace DordaVio.StreamsWrapper
 
 		public CameraDescription.DeviceType GetCameraType(string fqdn)
 		{
-			if (!_cameraStorage.ContainsKey(fqdn))
+			lock (_globalLock)
 			{
-				return CameraDescription.DeviceType.None;
+				if (!_cameraStorage.ContainsKey(fqdn))
+				{
+					return CameraDescription.DeviceType.None;
+				}
+				return _cameraStorage[fqdn].CameraType;
 			}
-			return _cameraStorage[fqdn].CameraType;
 		}
 
 		public string[] EnumerateFqdn()
@@ -314,6 +317,7 @@ namespace DordaVio.StreamsWrapper
 		public bool ModifyStorage(string fqdn, JObject refreshedData)
 		{
 			var updated = false;
+			CameraDescription description = null;
 			lock (_globalLock)
 			{
 				if (_jsonStorage.ContainsKey(fqdn))
@@ -365,14 +369,14 @@ namespace DordaVio.StreamsWrapper
 				if (updated)
 				{
 					// The description is rebuilt only on change, and the ip index with it.
-					_cameraStorage[fqdn] = new CameraDescription((JObject) _jsonStorage[fqdn], _credentialsStorage);
+					_cameraStorage[fqdn] = description = new CameraDescription((JObject) _jsonStorage[fqdn], _credentialsStorage);
 					ReindexIpAddresses();
 				}
 			}
 			if (updated)
 			{
 				// Raised after the lock is released, as in the offline check.
-				CameraUpdated?.Invoke(_cameraStorage[fqdn]);
+				CameraUpdated?.Invoke(description);
 			}
 			return updated;
 		}
