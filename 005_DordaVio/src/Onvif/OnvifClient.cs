@@ -243,6 +243,7 @@ namespace DordaVio.Onvif
           itemToUpdate.LastUpdated = DateTime.Now;
           itemToUpdate.LastError = "";
           itemToUpdate.IsUpdated = true;
+          itemToUpdate.IsFailed = false;
 
           OnOnvifItemUpdated?.Invoke(this, itemToUpdate);
         }
