@@ -814,8 +814,8 @@ namespace DordaVio.StreamsWrapper
             get
             {
                 var result = new List<string>();
-                // The offline flag is added before the try block, so later parse failures discard
-                // it as well and return an empty array.
+                // The offline flag is added before the try block, so a later parse failure keeps it
+                // and whatever was collected before the failure.
                 if (IsOffline)
                 {
                     result.Add("ПАК выключен");
@@ -849,7 +849,7 @@ namespace DordaVio.StreamsWrapper
                 }
                 catch (Exception)
                 {
-                    return Array.Empty<string>();
+                    return result.ToArray();
                 }
             }
         }
