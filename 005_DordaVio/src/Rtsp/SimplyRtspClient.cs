@@ -66,6 +66,7 @@ namespace DordaVio.Rtsp
 
 		public void Dispose()
 		{
+			_isAuthFinished.Dispose();
 		}
 
 		public bool TryOpenRtsp()
