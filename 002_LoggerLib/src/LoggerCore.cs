@@ -75,16 +75,33 @@ namespace LoggerLib
 					if (writer != null && _isLogWasUpdated[key])
 					{
 						// The file must be closed before RotateFile can measure, move or delete
-						// it, then it is reopened in append mode.
+						// it, then it is reopened in append mode. A rotation that fails (the file
+						// held or removed by another process) leaves the file as it is; a reopen
+						// that fails leaves the type unwritten, as in OpenLogFile.
 						writer.Flush();
 						writer.Close();
 						writer.Dispose();
+						_logWriter[key] = null;
 
 						string fileName = _composedName[key];
 
-						RotateFile(fileName);
+						try
+						{
+							RotateFile(fileName);
+						}
+						catch
+						{
+							// not rotated this time
+						}
 
-						_logWriter[key] = new StreamWriter(fileName, true);
+						try
+						{
+							_logWriter[key] = new StreamWriter(fileName, true);
+						}
+						catch
+						{
+							// failed to open, the type is skipped by WriteLine
+						}
 					}
 				}
 			}

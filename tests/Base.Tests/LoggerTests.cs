@@ -73,6 +73,15 @@ namespace Base.Tests
             Assert.Contains("fourth", Out.Read("xunit.console_02.log"));
             Assert.Contains("third", Out.Read("xunit.console_03.log"));
             Assert.False(File.Exists(Out.File("xunit.console_04.log")));
+            // a log removed while open is started afresh at the next flush
+            File.Delete(Out.File("xunit.console.log"));
+            LoggerCorewrap.Flush();
+            "sixth"._Log();
+            Assert.True(Out.WaitFor(() =>
+            {
+                LoggerCorewrap.Flush();
+                return Out.Read("xunit.console_01.log").Contains("sixth");
+            }));
         }
     }
 }
