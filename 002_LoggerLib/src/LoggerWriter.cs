@@ -37,6 +37,17 @@ namespace LoggerLib
 			
 			if (_core != null)
 			{
+				// The thread has stopped: repeats not yet counted out and lines still queued are
+				// written before the files close.
+				lock (_lock)
+				{
+					foreach (var repeats in _previousMessageCount)
+					{
+						if (repeats.Value > 0) PushLow(repeats.Key, $"({repeats.Value}) - {_previousMessage[repeats.Key]}");
+					}
+					_messages.ForEach(_core.WriteLine);
+					_messages.Clear();
+				}
 				_core.Dispose();
 				_core = null;
 			}
