@@ -58,22 +58,25 @@ namespace LoggerLib
 			var logType = isDebug ? LogTypes.Debug : LogTypes.Common;
 			
 			// Repeats are only counted; the count is written as "(n) - text" once a different line
-			// arrives.
-			if (message == _previousMessage[logType])
+			// arrives. Callers log from any thread, so the count and the queue change under one lock.
+			lock (_lock)
 			{
-				_previousMessageCount[logType]++;
-				return;
+				if (message == _previousMessage[logType])
+				{
+					_previousMessageCount[logType]++;
+					return;
+				}
+				
+				if (_previousMessageCount[logType] > 0)
+				{
+					PushLow(logType, $"({_previousMessageCount[logType]}) - {_previousMessage[logType]}");
+				}
+				
+				PushLow(logType, message);
+				
+				_previousMessage[logType] = message;
+				_previousMessageCount[logType] = 0;
 			}
-			
-			if (_previousMessageCount[logType] > 0)
-			{
-				PushLow(logType, $"({_previousMessageCount[logType]}) - {_previousMessage[logType]}");
-			}
-			
-			PushLow(logType, message);
-			
-			_previousMessage[logType] = message;
-			_previousMessageCount[logType] = 0;
 		}
 		
 		/// <summary>

@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
 using LoggerLib;
 using Xunit;
 
@@ -82,6 +85,28 @@ namespace Base.Tests
                 LoggerCorewrap.Flush();
                 return Out.Read("xunit.console_01.log").Contains("sixth");
             }));
+        }
+
+        [Fact]
+        public void LinesFromTwoThreadsAreAllWrittenOrCountedWhenTheLoggerCloses()
+        {
+            LoggerSettings.RotateLogAfterSizeBytes = int.MaxValue;
+            var threads = new[] { "a", "b" }.Select(text => new Thread(() =>
+            {
+                for (int i = 0; i < 10000; i++)
+                {
+                    text._Log();
+                }
+            })).ToArray();
+            Array.ForEach(threads, thread => thread.Start());
+            Array.ForEach(threads, thread => thread.Join());
+            LoggerCorewrap.Dispose();
+            var log = Out.Read("xunit.console.log");
+            foreach (var text in new[] { "a", "b" })
+            {
+                var lines = Regex.Matches(log, @"\] - (?:\((\d+)\) - )?\{\d+\} - \S+: " + text + "\r?$", RegexOptions.Multiline).Cast<Match>();
+                Assert.Equal(10000, lines.Sum(line => line.Groups[1].Success ? int.Parse(line.Groups[1].Value) : 1));
+            }
         }
     }
 }
