@@ -30,12 +30,12 @@ namespace LoggerLib
 					{
 						var instance = new LoggerBasewrap();
 						var writer = new LoggerWriter();
-						// Both objects are fully built before being published, so a reader outside
-						// the lock never sees a half-constructed instance.
+						instance.OnLogLine = writer.Push;
+						// Both objects are fully built and joined before being published, so a reader
+						// outside the lock never sees a half-constructed instance.
 						Thread.MemoryBarrier();
 						_instance = instance;
 						_writer = writer;
-						_instance.OnLogLine = _writer.Push;
 					}
 				}
 			}
