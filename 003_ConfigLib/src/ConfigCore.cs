@@ -165,15 +165,12 @@ namespace ConfigLib
       }
 
       keyname = lastKey;
-      foreach (string key in pathAlter)
+      // every segment but the last is walked, also one named like the last key
+      foreach (string key in pathAlter.Take(pathAlter.Length - 1))
       {
         if (key == "")
         {
           continue;
-        }
-        if (key == lastKey)
-        {
-          break;
         }
 
         if (retVal.Properties().Any(prop => prop.Name == key) == false)

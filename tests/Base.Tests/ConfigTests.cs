@@ -18,6 +18,7 @@ namespace Base.Tests
                 Assert.Equal(554, "port"._CfgGetInt());
                 Assert.Equal("def", "name"._CfgGet());
                 "name"._CfgSet("cam");
+                "ConfigTests"._CfgSet(5);
                 "/other/key"._CfgSet(3);
                 Assert.Equal("cam", "name"._CfgGet());
                 Assert.Equal(3, ((JToken) "/other/key"._CfgGetObject()).Value<int>());
@@ -28,6 +29,7 @@ namespace Base.Tests
                 Assert.Equal("cam", (string) saved["xunit.console"]["ConfigTests"]["name"]);
                 Assert.Null(saved["xunit.console"]["ConfigTests"]["port"]);
                 Assert.Equal(3, (int) saved["other"]["key"]);
+                Assert.Equal(5, (int) saved["xunit.console"]["ConfigTests"]["ConfigTests"]);
             }
             finally
             {
