@@ -13,6 +13,10 @@ namespace ConfigLib
   internal class ConfigCore : IDisposable
   {
     private readonly string _cfgFile;
+    /// <summary>
+    /// The user file exists but could not be read: Flush leaves it as it is.
+    /// </summary>
+    private readonly bool _isCfgFileKept;
     private readonly JObject _jsonConfig;
     private readonly JObject _jsonDefaultConfig;
     private readonly object _lock = new object();
@@ -64,9 +68,14 @@ namespace ConfigLib
         {
           _jsonConfig = JObject.Parse(File.ReadAllText(_cfgFile));
         }
-        catch (Exception)
+        catch (Exception e)
         {
           _jsonConfig = new JObject();
+          _isCfgFileKept = File.Exists(_cfgFile);
+          if (_isCfgFileKept)
+          {
+            NetlibLogwrapper.Log("Unable to read user configuration file, it is kept and not written: {0}", e.Message);
+          }
         }
       }
     }
@@ -88,6 +97,10 @@ namespace ConfigLib
     {
       lock (_lock)
       {
+        if (_isCfgFileKept)
+        {
+          return;
+        }
         string strJson = _jsonConfig.ToString();
         File.WriteAllText(_cfgFile, strJson);
       }

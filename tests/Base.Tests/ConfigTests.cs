@@ -30,11 +30,18 @@ namespace Base.Tests
                 Assert.Null(saved["xunit.console"]["ConfigTests"]["port"]);
                 Assert.Equal(3, (int) saved["other"]["key"]);
                 Assert.Equal(5, (int) saved["xunit.console"]["ConfigTests"]["ConfigTests"]);
+                // a user file that cannot be read is kept as it is, not overwritten
+                ConfigCorewrap.Dispose();
+                File.WriteAllText(Out.File("xunit.console.json"), "{'name':");
+                Assert.Equal("def", "name"._CfgGet());
+                ConfigCorewrap.Dispose();
+                Assert.Equal("{'name':", File.ReadAllText(Out.File("xunit.console.json")));
             }
             finally
             {
                 ConfigCorewrap.Dispose();
                 File.Delete(Out.File("xunit.console.json.def"));
+                File.Delete(Out.File("xunit.console.json"));
             }
         }
     }
