@@ -197,7 +197,12 @@ namespace ConfigLib
             return null;
           }
         }
-        retVal = (JObject)retVal[key];
+        // a segment that holds a plain value or an array resolves to nothing, as a missing one does
+        retVal = retVal[key] as JObject;
+        if (retVal == null)
+        {
+          return null;
+        }
       }
       return retVal;
     }
