@@ -67,14 +67,15 @@ namespace ConfigLib
         {
           if (_instance == null || configFileOverride != "")
           {
+            // a configuration replaced by an override first writes what was set in it
+            _config?.Dispose();
             var instance = new ConfigBasewrap();
             var config = new ConfigCore(configFileOverride);
+            instance.SetDelegates(config.GetConfig, config.SetConfig);
             Thread.MemoryBarrier();
 
             _instance = instance;
             _config = config;
-
-            _instance.SetDelegates(_config.GetConfig, _config.SetConfig);
           }
         }
       }
