@@ -95,8 +95,9 @@ namespace LoggerLib
 				ticks = ticks + (className + "." + methodName + ": ");
 			}
 			
-			// Throws FormatException when the format expects more arguments than given.
-			ticks = ticks + string.Format(format, args);
+			// A line with no args is taken as it is, so braces in it are not format items; with args,
+			// throws FormatException when the format expects more arguments than given.
+			ticks = ticks + (args.Length > 0 ? string.Format(format, args) : format);
 			
 			OnLogLine?.Invoke(isDebug, ticks);
 		}

@@ -27,9 +27,8 @@ namespace RempackLib {
 				methodType += "." + methodInfo.DeclaringType.Name;
 			}
 			try {
-				// Braces in a message passed with no args still go through Format and can throw
-				// FormatException.
-				LoggerNetbase.Instance ().Log ( String.Format ( format, args ), methodType, methodName );
+				// A message passed with no args is sent as it is, so braces in it are not format items.
+				LoggerNetbase.Instance ().Log ( args.Length > 0 ? String.Format ( format, args ) : format, methodType, methodName );
 			}
 			catch ( RempackException ) {
 				// in case of logger is not working, we don't have to care about exceptions

@@ -41,6 +41,7 @@ namespace Base.Tests
                     "text {0}"._Log(42);
                 }
                 "debug {0}"._LogDebug("x");
+                "braces {a}"._Log();
                 "raw {0}"._LogRaw("Remote.Type", "Run");
                 Assert.True(Out.WaitFor(() => console.ToString().Contains("raw {0}")));
             }
@@ -54,6 +55,7 @@ namespace Base.Tests
             // repeats are written once, counted, when another line comes
             Assert.Matches(@"\] - \(2\) - \{\d+\} - xunit\.console\.exe\.LoggerTests\.\w+: text 42", log);
             Assert.Contains(" - Remote.Type.Run: raw {0}", log);
+            Assert.Contains(": braces {a}", log);
             Assert.DoesNotContain("debug x", log);
             Assert.Contains(": debug x", Out.Read("xunit.console_debug.log"));
         }

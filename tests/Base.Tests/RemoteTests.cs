@@ -30,6 +30,9 @@ namespace Base.Tests
                 "remote {0}".Log(1);
                 Assert.True(lines.TryTake(out var line, 5000));
                 Assert.Equal("remote 1", line);
+                "remote {a}".Log();
+                Assert.True(lines.TryTake(out line, 5000));
+                Assert.Equal("remote {a}", line);
                 Assert.True(Out.WaitFor(() =>
                 {
                     LoggerCorewrap.Flush();
