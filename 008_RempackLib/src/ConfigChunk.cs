@@ -23,5 +23,9 @@ namespace RempackLib {
 		public string Pathname;
 		public Object Value;
 		public Object DefaultValue;
+		/// <summary>
+		/// Set by the module for each request; the server's reply carries it back.
+		/// </summary>
+		public Int32 RequestId;
 	}
 }

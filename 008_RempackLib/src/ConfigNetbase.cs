@@ -53,6 +53,7 @@ namespace RempackLib {
 		private readonly EventWaitHandle _resultReceivedEvent = new EventWaitHandle ( false, EventResetMode.ManualReset );
 		private readonly NetlibMasterTimeCorrectionClient _masterTimeCorrector;
 		private ConfigChunk _resultChunk;
+		private Int32 _requestId;
 		public static readonly NetlibMasterTime MasterTime = new NetlibMasterTime ();
 
 		public ConfigNetbase () {
@@ -70,13 +71,14 @@ namespace RempackLib {
 					                              Action = ConfigChunk.ActionType.Write,
 					                              Pathname = pathname,
 					                              Value = value,
-					                              ErrorState = false
+					                              ErrorState = false,
+					                              RequestId = ++_requestId
 				                              };
 				// Reset before Send so that a stale reply cannot satisfy this wait.
 				_resultReceivedEvent.Reset ();
 				_cfgClient.Send ( message );
-				// A reply that arrives after the timeout is left in _resultChunk and is
-				// overwritten by the next request.
+				// A reply that arrives after the timeout carries an older request id and is
+				// dropped by OnIncome.
 				if ( !_resultReceivedEvent.WaitOne ( ResultReceiveTimeout ) ) {
 					throw new RempackException ( "E RPCW0019 Timeout while wating get result reply from " +
 					                             "configuration server" );
@@ -97,7 +99,8 @@ namespace RempackLib {
 					                              Action = ConfigChunk.ActionType.Read,
 					                              Pathname = pathname,
 					                              DefaultValue = defValue,
-					                              ErrorState = false
+					                              ErrorState = false,
+					                              RequestId = ++_requestId
 				                              };
 				_resultReceivedEvent.Reset ();
 				_cfgClient.Send ( message );
@@ -119,10 +122,14 @@ namespace RempackLib {
 		}
 
 		/// <summary>
-		/// Every incoming ConfigChunk is treated as the reply to the pending request.
+		/// Only the reply to the pending request is taken; a late one to an earlier request is dropped.
 		/// </summary>
 		public void OnIncome ( NetlibClient sender, string sourceEndPoint, Object data ) {
-			_resultChunk = (ConfigChunk)data;
+			var chunk = (ConfigChunk)data;
+			if ( chunk.RequestId != _requestId ) {
+				return;
+			}
+			_resultChunk = chunk;
 			_resultReceivedEvent.Set ();
 		}
 	}

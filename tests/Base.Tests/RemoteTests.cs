@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Threading;
 using System.Threading.Tasks;
 using ConfigLib;
 using LoggerLib;
@@ -96,6 +97,47 @@ namespace Base.Tests
                     Assert.Equal("cam", "/xunit.console/RemoteTests/name"._CfgGet());
                     var error = Assert.ThrowsAny<Exception>(() => "missing".CfgGet());
                     Assert.StartsWith("Undefined configuration key without default value defined: '/xunit.console/", error.Message);
+                }
+                finally
+                {
+                    ConfigWrap.Dispose();
+                }
+            }
+        }
+
+        /// <summary>Answers each read with its own path, but "/slow" only before the next request's answer.</summary>
+        private class LateConfigServer : Netlib2.Interfaces.INetlibHandler
+        {
+            private ConfigChunk _late;
+
+            public void OnIncome(NetlibClient sender, string sourceEndPoint, object chunk)
+            {
+                var request = (ConfigChunk) chunk;
+                request.Value = request.Pathname;
+                if (_late != null)
+                {
+                    sender.SendTo(sourceEndPoint, _late);
+                    Thread.Sleep(200);
+                }
+                _late = request.Pathname == "/slow" ? request : null;
+                if (_late == null)
+                {
+                    sender.SendTo(sourceEndPoint, request);
+                }
+            }
+        }
+
+        [Fact]
+        public void AReplyThatComesAfterItsRequestTimedOutIsNotTakenForTheNextOne()
+        {
+            using (var server = new NetlibClient("late") { LocalEndPoint = "127.0.0.1:6005" })
+            {
+                server.AddHandler(typeof(ConfigChunk), new LateConfigServer());
+                ConfigWrap.Instance("127.0.0.1:6005");
+                try
+                {
+                    Assert.ThrowsAny<Exception>(() => "/slow".CfgGet());
+                    Assert.Equal("/fast", "/fast".CfgGet());
                 }
                 finally
                 {
