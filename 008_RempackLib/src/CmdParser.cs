@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 
@@ -35,7 +36,7 @@ namespace RempackLib {
 				return false;
 			}
 
-			int reqOptsSeen = 0;
+			var reqOptsSeen = new HashSet<string> ();
 			for ( int i = 0; i < commandLine.Length; i++ ) {
 				string currentOption = commandLine [ i ].ToLower ();
 				CmdOptionDesc[] foundOptions =
@@ -75,16 +76,16 @@ namespace RempackLib {
 					}
 				}
 				if ( requiredSeen ) {
-					// Counts occurrences, so repeating one required option can make up for another
+					// Counts each required option once, so repeating one cannot make up for another
 					// that is missing.
-					reqOptsSeen++;
+					reqOptsSeen.Add ( currentOption );
 				}
 
 				// Skips the parameters just consumed; the loop's own increment moves to the next
 				// option.
 				i += paramsCount;
 			}
-			if ( reqOptsSeen < reqOptsCount ) {
+			if ( reqOptsSeen.Count < reqOptsCount ) {
 				HandleError ( "\nNot all required options was declared in command line" );
 				return false;
 			}
