@@ -74,7 +74,15 @@ namespace RempackLib {
 
 		public new void Dispose () {
 			base.Dispose ();
-			// The quit notice is sent after the thread has stopped.
+			// The chunks still cached and then the quit notice are sent after the thread has stopped.
+			try {
+				_lockCache.WaitOne ();
+				_logCache.ForEach ( chunk => NetlibException.ExecuteNoException ( () => _logClient.Send ( chunk ) ) );
+				_logCache.Clear ();
+			}
+			finally {
+				_lockCache.ReleaseMutex ();
+			}
 			SendQuitMessage ();
 			// As with ConfigNetbase, the next Instance(endPoint) builds a new client.
 			_logClient.Dispose ();

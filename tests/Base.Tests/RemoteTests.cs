@@ -41,9 +41,13 @@ namespace Base.Tests
                 }));
                 // the listener pings its known modules every second
                 Assert.True(Out.WaitFor(() => LoggerWrap.LastPongTimestamp() > started));
+                // a line logged just before dispose still goes out, ahead of the quit notice
+                "last".Log();
                 LoggerWrap.Dispose();
                 Assert.True(quits.TryTake(out var pid, 5000));
                 Assert.Equal(Pid, pid);
+                Assert.True(lines.TryTake(out line, 0));
+                Assert.Equal("last", line);
             }
         }
 
