@@ -111,14 +111,15 @@ namespace Netlib2.Basis
         {
             lock (ThreadsLock)
             {
-                // Rebuilds the pool without terminated threads, so the list does not grow forever.
+                // Rebuilds the pool without terminated threads and without the one being added (a
+                // restarted thread is no longer terminated), so the list does not grow forever.
                 var newThreadsPool = new List<NetlibThread>();
                 foreach (NetlibThread thread in _threadsPool)
                 {
                     NetlibException.ExecuteNoException(
                         () =>
                         {
-                            if (!thread.IsTerminated)
+                            if (!thread.IsTerminated && thread != newThread)
                                 newThreadsPool.Add(thread);
                         }
                     );
