@@ -74,7 +74,7 @@ namespace Netlib2.Timestamps
                 }
                 else
                 {
-                    packet.T4 = _clock.SyncTimestamp;
+                    packet.T4 = current;
                     // Offset is ((T2-T1)-(T4-T3))/2. Example: T1=100, T2=160, T3=170, T4=190 gives
                     // (60-20)/2 = 20.
                     long timestampOffset = (
