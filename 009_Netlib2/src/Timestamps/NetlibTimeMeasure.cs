@@ -11,9 +11,9 @@ namespace Netlib2.Timestamps
     {
         private readonly string _name;
         /// <summary>
-        /// Starts at 1, so the average in Log is total/(stops+1).
+        /// Counts the Stop calls, so the average in Log is total/stops.
         /// </summary>
-        private ulong _count = 1;
+        private ulong _count = 0;
         readonly Stopwatch _timer = new Stopwatch();
         /// <summary>
         /// A large starting value, so the first measured interval always becomes the minimum.
