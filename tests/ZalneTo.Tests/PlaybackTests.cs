@@ -136,6 +136,11 @@ namespace ZalneTo.Tests
                 using (var player = new Player("tcp://tok42@" + Host(server), -1))
                     AssertPlays(player);
                 Assert.Contains("\"start\": \"live\"", server.Requests[0]);
+                using (var archive = new Player("tcp://tok42@" + Host(server), 1000000000))
+                {
+                    AssertPlays(archive);
+                    Assert.InRange(archive.Timestamps[0], 1000000000, 1000000001);
+                }
             }
         }
 
@@ -150,6 +155,11 @@ namespace ZalneTo.Tests
                     AssertPlays(player);
                 Assert.StartsWith("GET /stream?token=tok42 HTTP/1.1", server.Requests[0]);
                 Assert.Contains("\"channel\": \"cam7\"", server.Requests[1]);
+                using (var archive = new Player("https://tok42:cam7@" + Host(server) + "/stream?q=hd", 1000000000))
+                {
+                    AssertPlays(archive);
+                    Assert.InRange(archive.Timestamps[0], 1000000000, 1000000001);
+                }
             }
         }
 

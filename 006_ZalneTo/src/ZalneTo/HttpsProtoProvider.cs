@@ -23,6 +23,7 @@ namespace ZalneTo
         private ulong _readTimeConsumedMs;
         private string _token;
         private string _uid;
+        private double _tsFrom;
         private readonly EventWaitHandle _isConnectedHandle = new EventWaitHandle(false, EventResetMode.ManualReset);
 
         public HttpsProtoProvider(string uri, System.Threading.EventWaitHandle terminateEvent)
@@ -81,6 +82,7 @@ namespace ZalneTo
             // Manual-reset handle must be cleared so a previous successful connection does not
             // satisfy this wait.
             _isConnectedHandle.Reset();
+            _tsFrom = tsFrom;
 
             var oUri = new Uri(Uri);
             var client = new SecureTcpClient(ConnectionResultsCallback);
@@ -169,7 +171,7 @@ namespace ZalneTo
                 control.cobject = true;
                 var json = new JObject
                 {
-                    ["start"] = "live",
+                    ["start"] = _tsFrom < 0 ? (JToken) "live" : _tsFrom,
                     ["token"] = _token,
                     ["channel"] = _uid
                 }.ToString();

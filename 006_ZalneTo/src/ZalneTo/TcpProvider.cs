@@ -77,8 +77,9 @@ namespace ZalneTo
                cobject = true
            };
 
-           // The token and start mode travel as JSON in the control tag payload.
-           var jsondata = new JObject { ["k_token"] = _token, ["start"] = "live" };
+           // The token and start travel as JSON in the control tag payload: "live", or the archive's
+           // start time in Unix seconds.
+           var jsondata = new JObject { ["k_token"] = _token, ["start"] = tsFrom < 0 ? (JToken) "live" : tsFrom };
            var cname = jsondata.ToString();
            var name = Encoding.UTF8.GetBytes(cname);
            // The length is counted in characters, while the payload sent is counted in UTF-8
