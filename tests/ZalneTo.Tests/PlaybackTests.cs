@@ -160,6 +160,7 @@ namespace ZalneTo.Tests
                     AssertPlays(archive);
                     Assert.InRange(archive.Timestamps[0], 1000000000, 1000000001);
                 }
+                Assert.StartsWith("GET /stream?q=hd&token=tok42 HTTP/1.1", server.Requests[2]);
             }
         }
 

@@ -117,9 +117,8 @@ namespace ZalneTo
             _tcpClient = (SecureTcpClient)sender;
             _stream = args.SecureStream;
 
-            // The token is appended with "?", which assumes the stored URI has no query string of
-            // its own.
-            var uri = new Uri(string.Format("{0}?token={1}", Uri, _token));
+            // The token is one more query parameter, after any that the stored URI has.
+            var uri = new Uri(string.Format("{0}{1}token={2}", Uri, Uri.Contains("?") ? "&" : "?", _token));
             var stb = new StringBuilder();
             //Build secondary GET request
             stb.AppendLine(string.Format("GET {0}{1} HTTP/1.1", uri.AbsolutePath, uri.Query));
