@@ -161,6 +161,9 @@ namespace ZalneTo.Tests
                     Assert.InRange(archive.Timestamps[0], 1000000000, 1000000001);
                 }
                 Assert.StartsWith("GET /stream?q=hd&token=tok42 HTTP/1.1", server.Requests[2]);
+                // Without user info the provider has no token and no channel, but still opens.
+                using (var bare = new HttpsProtoProvider("https://" + Host(server) + "/stream", new ManualResetEvent(false)))
+                    bare.Open(-1);
             }
         }
 

@@ -29,14 +29,17 @@ namespace ZalneTo
         public HttpsProtoProvider(string uri, System.Threading.EventWaitHandle terminateEvent)
         : base(uri, terminateEvent)
         {
-            // Without user info Init is never called, so the timer and token stay unset and Open
-            // or GetUptimeMs would fail.
             System.Uri oUri = new Uri(uri);
             if (!string.IsNullOrEmpty(oUri.UserInfo))
             {
                 // User info must be "token:uid"; it is passed as camera info and removed from the
                 // stored URI.
                 Init(string.Format("https://{0}:{1}{2}{3}", oUri.Host, oUri.Port, oUri.AbsolutePath, oUri.Query), oUri.UserInfo);
+            }
+            else
+            {
+                // Without user info the token and uid are empty, as in a clone of such a provider.
+                Init(uri, ":");
             }
         }
 
