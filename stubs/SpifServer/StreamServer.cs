@@ -19,6 +19,7 @@
 //   numeric "start" plays the archive from that time.
 // - Protocol.Rtsp: OPTIONS/DESCRIBE/SETUP/PLAY/TEARDOWN on any path; RTP/AVP/TCP interleaved only.
 // - DropAfterUnits > 0 closes each connection after that many frames (a source that drops).
+// - CloseInHead: HttpsUpgrade closes each connection inside its 101 head, before the blank line.
 // - Requests: the request lines, CONTROL JSON and RTSP request lines seen; Connections: accepted.
 // - clip.WriteSpif2(stream, fromUnixSeconds, paced, maxUnits, stop) writes spif2 to any stream, e.g.
 //   from a device stand-in's own HTTP handler; Spif2.Frame/StreamTag/EsTag/UnitTag build frames.
@@ -57,6 +58,7 @@ namespace SpifServer
         public string Token { get; set; }
         public string FromParameter { get; set; } = "from";
         public int DropAfterUnits { get; set; }
+        public bool CloseInHead { get; set; }
         public List<string> Requests { get; } = new List<string>();
         public int Connections => _connections;
         public IPEndPoint EndPoint => (IPEndPoint) _listener.LocalEndpoint;
@@ -122,7 +124,9 @@ namespace SpifServer
                         ssl.AuthenticateAsServer(Certificate());
                         var head = ReadHead(ssl);
                         Log(head[0]);
-                        Write(ssl, "HTTP/1.1 101 Switching Protocols\r\nUpgrade: spif2-proto\r\nConnection: Upgrade\r\n\r\n");
+                        Write(ssl, "HTTP/1.1 101 Switching Protocols\r\nUpgrade: spif2-proto\r\n" + (CloseInHead ? "" : "Connection: Upgrade\r\n\r\n"));
+                        if (CloseInHead)
+                            break;
                         ServeControl(ssl);
                         break;
                     case Protocol.Rtsp: ServeRtsp(s); break;

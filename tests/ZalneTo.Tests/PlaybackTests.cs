@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -244,6 +245,13 @@ namespace ZalneTo.Tests
                 using (var player = new Player("https://t:c@" + Host(server) + "/s", -1))
                     Assert.True(player.WaitFor(() => player.Count > 30, 30), "frames: " + player.Count);
                 Assert.Equal(2, server.Connections);
+
+                // A server that closes inside its response head ends the attempt; no read spins on.
+                server.CloseInHead = true;
+                var cpu = Process.GetCurrentProcess().TotalProcessorTime;
+                using (var player = new Player("https://t:c@" + Host(server) + "/s", -1))
+                    Assert.True(player.WaitFor(() => player.Failures.Count > 0), "no failure reported");
+                Assert.InRange((Process.GetCurrentProcess().TotalProcessorTime - cpu).TotalSeconds, 0, 2);
             }
         }
 

@@ -146,9 +146,10 @@ namespace ZalneTo
                 // bytes are consumed; the status is not checked.
                 while (true)
                 {
-                    // ReadByte returns -1 at end of stream, which resets the counter, so a
-                    // connection closed before the blank line keeps this loop running.
+                    // A connection closed before the blank line ends the attempt; Open then times out.
                     int bt = _stream.ReadByte();
+                    if (bt < 0)
+                        throw new CoreException("E HTTPS0103 Connection closed before the end of the response headers");
                     if(bt == '\n' || bt == '\r')
                     {
                         httpEndCounter++;
