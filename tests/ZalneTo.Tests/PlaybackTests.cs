@@ -18,7 +18,9 @@ namespace ZalneTo.Tests
         public readonly ApiUnbuffered Api = new ApiUnbuffered();
         public readonly List<double> Timestamps = new List<double>();
         public readonly List<string> Failures = new List<string>();
-        public int Width, Height, DistinctBytes;
+        /// <summary>The first picture at each size, as packed BGR.</summary>
+        public readonly List<byte[]> Pictures = new List<byte[]>();
+        public int Width, Height;
 
         public Player(string uri, double from)
         {
@@ -27,11 +29,11 @@ namespace ZalneTo.Tests
             {
                 lock (Timestamps)
                 {
-                    if (Timestamps.Count == 0)
+                    if (Timestamps.Count == 0 || w != Width)
                     {
                         var pixels = new byte[w * h * 3];
                         Marshal.Copy(bgr, pixels, 0, pixels.Length);
-                        DistinctBytes = pixels.Distinct().Count();
+                        Pictures.Add(pixels);
                     }
                     Timestamps.Add(ts);
                     Width = w;
@@ -79,7 +81,7 @@ namespace ZalneTo.Tests
             Assert.True(player.WaitFor(() => player.Count >= frames), "frames rendered: " + player.Count);
             Assert.Equal(Clip.Width, player.Width);
             Assert.Equal(Clip.Height, player.Height);
-            Assert.True(player.DistinctBytes > 16, "a decoded picture, not a blank one");
+            Assert.True(player.Pictures[0].Distinct().Count() > 16, "a decoded picture, not a blank one");
             Assert.Equal(StreamStates.Capturing, player.Api.GetStreamState());
         }
 
@@ -100,6 +102,24 @@ namespace ZalneTo.Tests
                 AssertPlays(player);
                 Assert.InRange(player.Timestamps[0], 1500000000, 1500000000.04);
                 Assert.Equal(player.Timestamps.Last(), player.Api.GetLastTimestamp(), 3);
+            }
+            File.Delete(path);
+
+            // The picture size changes: the second second comes from a 640x480 clip.
+            using (var file = File.Create(path))
+            {
+                Clip.WriteSpif2(file, 1500000000, false, 25);
+                H264Clip.Create(width: 640, height: 480).WriteSpif2(file, 1500000001, false, 25);
+            }
+            using (var player = new Player(path, -1))
+            {
+                Assert.True(player.WaitFor(() => player.Pictures.Count >= 2), "sizes: " + player.Pictures.Count);
+                // Both are the first picture of the same test pattern, so the large one halved is the small one.
+                byte[] small = player.Pictures[0], large = player.Pictures[1];
+                var difference = 0L;
+                for (var i = 0; i < small.Length; i++)
+                    difference += Math.Abs(small[i] - large[i / 960 * 3840 + i % 960 / 3 * 6 + i % 3]);
+                Assert.InRange(difference / small.Length, 0, 10);
             }
             File.Delete(path);
         }

@@ -406,7 +406,15 @@ namespace ZalneTo
                     }
                     else
                     {
-                        // Software conversion.
+                        // Software conversion; the scaler and the RGB buffer are made again when the
+                        // picture size changes.
+                        if ((IntPtr) _swsContext != IntPtr.Zero && (_avRgb->width != _avPicture->width || _avRgb->height != _avPicture->height))
+                        {
+                            ffmpeg.sws_freeContext(_swsContext);
+                            _swsContext = null;
+                            ffmpeg.av_free(_avRgb);
+                            ffmpeg.av_free(_avBuffer);
+                        }
                         if ((IntPtr) _swsContext == IntPtr.Zero)
                         {
                             // Convert Bitmap
@@ -421,14 +429,15 @@ namespace ZalneTo
                                 LogSender._Log("A RV1033 Unable to allocate frame");
 
                             var numBytes = ffmpeg.avpicture_get_size(AVPixelFormat.AV_PIX_FMT_BGR24,
-                                _videoCodecContext->width, _videoCodecContext->height);
+                                _avPicture->width, _avPicture->height);
                             _avBuffer = ffmpeg.av_malloc((ulong) numBytes);
                             if ((IntPtr) _avBuffer == IntPtr.Zero)
                                 LogSender._Log("A RV1032 Unable to allocate rgb frame buffer");
 
                             ffmpeg.avpicture_fill((AVPicture*) _avRgb, (byte*) _avBuffer,
-                                AVPixelFormat.AV_PIX_FMT_BGR24, _videoCodecContext->width,
-                                _videoCodecContext->height);
+                                AVPixelFormat.AV_PIX_FMT_BGR24, _avPicture->width, _avPicture->height);
+                            _avRgb->width = _avPicture->width;
+                            _avRgb->height = _avPicture->height;
                         }
                         // Allocation failures above are only logged, so scaling is skipped when
                         // they occurred.
