@@ -121,6 +121,7 @@ namespace FFmpeg.AutoGen
         public const int CODEC_FLAG2_FAST = 1; // AV_CODEC_FLAG2_FAST
         public const int AV_CODEC_CAP_DR1 = 1 << 1;
         public const int AV_PKT_FLAG_KEY = 1;
+        public const int AV_INPUT_BUFFER_PADDING_SIZE = 64;
         public const int SWS_DIRECT_BGR = 0x8000;
         public const int AVERROR_EAGAIN = -11;
         public const int AVERROR_EOF = -0x20464F45;
@@ -148,6 +149,7 @@ namespace FFmpeg.AutoGen
 
         // avutil
         [DllImport(Avutil)] public static extern void* av_malloc(ulong size);
+        [DllImport(Avutil)] public static extern void* av_mallocz(ulong size);
         [DllImport(Avutil)] public static extern void av_free(void* ptr);
         [DllImport(Avutil)] public static extern AVFrame* av_frame_alloc();
         [DllImport(Avutil)] public static extern void av_frame_unref(AVFrame* frame);

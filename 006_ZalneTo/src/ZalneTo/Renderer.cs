@@ -286,9 +286,9 @@ namespace ZalneTo
                 var extraSize = frame.GetExtraSize();
                 if (extraSize > 0)
                 {
-                    // The buffer is allocated as extraSize + 8 bytes, but extradata_size takes the
-                    // array length. The codec context owns the buffer from here on.
-                    _videoCodecContext->extradata = (byte*) ffmpeg.av_malloc((ulong) (extraSize+8));
+                    // The buffer has the zeroed padding FFmpeg requires after extradata, which
+                    // extradata_size leaves out. The codec context owns the buffer from here on.
+                    _videoCodecContext->extradata = (byte*) ffmpeg.av_mallocz((ulong) (extraSize + ffmpeg.AV_INPUT_BUFFER_PADDING_SIZE));
                     var dt = frame.GetExtraData();
                     System.Runtime.InteropServices.Marshal.Copy(dt, 0, (IntPtr)_videoCodecContext->extradata, dt.Length);
                     _videoCodecContext->extradata_size = dt.Length;
@@ -362,9 +362,9 @@ namespace ZalneTo
             
             // Seconds to 90 kHz ticks: 1.5 s becomes 135000.
             packet.dts = packet.pts = (long) (timestamp * 90000);
-            // The payload is copied into an FFmpeg-allocated buffer, which is freed explicitly at
-            // the end.
-            packet.data = (byte*) ffmpeg.av_malloc((ulong) piece.Length);
+            // The payload is copied into an FFmpeg-allocated buffer with the zeroed padding the
+            // decoder may read past the end, which is freed explicitly at the end.
+            packet.data = (byte*) ffmpeg.av_mallocz((ulong) (piece.Length + ffmpeg.AV_INPUT_BUFFER_PADDING_SIZE));
             packet.size = frame.GetDataSize();
             System.Runtime.InteropServices.Marshal.Copy(piece, 0,
                                                         (IntPtr) packet.data, packet.size);
