@@ -144,6 +144,7 @@ namespace ZalneTo
 
             if ((IntPtr) _avPicture != IntPtr.Zero)
             {
+                ffmpeg.av_frame_unref(_avPicture);
                 ffmpeg.av_free(_avPicture);
                 _avPicture = null;
             }
@@ -374,6 +375,8 @@ namespace ZalneTo
             // dropped unless show is set; if set, it continues as if a picture were ready.
             if (Math.Abs(_previousRenderedFrameTimestamp.Value - timestamp) > 0.00001 && (IntPtr)_videoCodecContext != IntPtr.Zero && (IntPtr)_avPicture != IntPtr.Zero)
             {
+                // The last picture is kept until a new decode, so a repeated frame presents it again.
+                ffmpeg.av_frame_unref(_avPicture);
                 var decodedBytes = ffmpeg.avcodec_decode_video2(_videoCodecContext, _avPicture, &decodeFrame, &packet);
                 // Error?
                 if (decodedBytes < 0)
@@ -452,8 +455,6 @@ namespace ZalneTo
                         }
                     }
                 }
-            // Unreferenced so the next decode can reuse the frame.
-            ffmpeg.av_frame_unref(_avPicture);
             ffmpeg.av_free(packet.data);
             ffmpeg.av_packet_unref(&packet);
         }
