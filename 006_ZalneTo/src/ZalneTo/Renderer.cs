@@ -364,7 +364,7 @@ namespace ZalneTo
             // Seconds to 90 kHz ticks: 1.5 s becomes 135000.
             packet.dts = packet.pts = (long) (timestamp * 90000);
             // The payload is copied into an FFmpeg-allocated buffer with the zeroed padding the
-            // decoder may read past the end, which is freed explicitly at the end.
+            // decoder may read past the end, which is freed explicitly on each way out.
             packet.data = (byte*) ffmpeg.av_mallocz((ulong) (piece.Length + ffmpeg.AV_INPUT_BUFFER_PADDING_SIZE));
             packet.size = frame.GetDataSize();
             System.Runtime.InteropServices.Marshal.Copy(piece, 0,
@@ -380,13 +380,19 @@ namespace ZalneTo
                 var decodedBytes = ffmpeg.avcodec_decode_video2(_videoCodecContext, _avPicture, &decodeFrame, &packet);
                 // Error?
                 if (decodedBytes < 0)
+                {
+                    ffmpeg.av_free(packet.data);
                     throw new Exception(
                         string.Format("W RV1001 Error while decoding frame with timestamp {0:00.000}",
                                       frame.GetTimestamp()));
+                }
             }
             else
                 if (!show)
+                {
+                    ffmpeg.av_free(packet.data);
                     return;
+                }
                 else
                     decodeFrame = 1;
 
