@@ -81,7 +81,8 @@ namespace ZalneTo
             _isVideoInitialized.Reset();
             _isAudioInitialized.Reset();
             _isValid.Reset();
-            _previousRenderedFrameTimestamp.Value = 0;
+            // No frame has been presented yet, so no timestamp (0 included) counts as a repeat.
+            _previousRenderedFrameTimestamp.Value = double.MinValue;
 
             _videoFilter = null;
 
