@@ -127,10 +127,10 @@ namespace ZalneTo
                 {
                     ffmpeg.avcodec_close(_videoCodecContext);
 
-                    if (IsVideoAccelerated)
+                    if (_isInAcceleratedMode)
                     {
-                        // DXVA teardown needs the codec context, so it runs before the context is
-                        // freed.
+                        // DXVA teardown follows the mode the decoder was opened in and needs the
+                        // codec context, so it runs before the context is freed.
                         CoreException.ExecuteNoExceptions(() => { DXVAHelper.uninit(_videoCodecContext); });
                     }
 
@@ -306,8 +306,8 @@ namespace ZalneTo
                 if (IsVideoAccelerated)
                     if (DXVAHelper.init(_videoCodecContext, codec) < 0)
                         throw new Exception("E RND0001 Unable to initialize DXVA2 acceleration");
-                // Records the mode the decoder was opened in. DecodeFrame throws if the static
-                // flag changes later.
+                // Records the mode the decoder was opened in, for DecodeFrame, which throws if the
+                // static flag changes later, and for ReleaseAll.
                 _isInAcceleratedMode = IsVideoAccelerated;
 
                 // Open codec
