@@ -70,6 +70,9 @@ namespace ZalneTo
                     return 0;
                 }
             }
+            // Held while reading, so a Dispose on another thread waits instead of closing the
+            // context under av_read_frame.
+            lock (_lock)
             fixed (AVPacket* packet = &_pkt)
             {
                 var lastRead = DateTime.Now;
