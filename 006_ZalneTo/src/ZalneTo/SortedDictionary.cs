@@ -60,7 +60,7 @@ namespace ZalneTo
 			// and the old pair at index 2, ready to be overwritten.
 			if (_dictionaryTop > 0)
 			{
-				OnPushOut(this, _dictionary[0]);
+				OnPushOut?.Invoke(this, _dictionary[0]);
 				if (position > 0)
 				{
 					var savedElement = _dictionary[0];
@@ -105,7 +105,7 @@ namespace ZalneTo
 				else
 				{
 					var pair = new KeyValuePair() { Key = key, Value = value };
-					OnPushOut(this, pair);  // just push it out
+					OnPushOut?.Invoke(this, pair);  // just push it out
 				}
 				return;
 			}
