@@ -92,9 +92,10 @@ namespace ZalneTo
 			// Full table with a key below the first entry pushes the new pair straight out instead
 			// of evicting a larger key; the low end is the one that gets dropped.
 			int position = FindNextOrEqualPosition(key);
-			// A -1 also comes back from an empty table, which lands here and inserts at slot 0.
-			if (position == -1 || position == 0) // 1 - we found an exact position, key will be inserted with a value update inside
-			{                                    // 2 - requested key LESS than 1st dictionary element
+			// A -1 also comes back from an empty table, which lands here and inserts at slot 0. A key
+			// equal to the first one (position 0) is updated in place by the main case below.
+			if (position == -1) // requested key LESS than 1st dictionary element
+			{
 				if (_dictionaryTop < _dictionarySize) // dictionary not full
 				{
 					SlideUp(0);
