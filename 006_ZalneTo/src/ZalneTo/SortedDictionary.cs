@@ -247,9 +247,12 @@ namespace ZalneTo
 				_dictionaryTop--;
 				return;
 			}
-			// remove an item and move tail up if needed
+			// remove an item and move tail up if needed; the removed pair object becomes the spare
+			// slot at the top, so no two slots hold the same object
+			var removedElement = _dictionary[position];
 			Array.Copy(_dictionary, position + 1, _dictionary, position, _dictionaryTop - position - 1);
 			_dictionaryTop--;	
+			_dictionary[_dictionaryTop] = removedElement;
 		}
 
 		public bool IsContains(TKey key)
