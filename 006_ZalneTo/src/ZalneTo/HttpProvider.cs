@@ -76,9 +76,8 @@ namespace ZalneTo
                     string user = HttpUtility.UrlDecode(data[0]);
                     string pwd = HttpUtility.UrlDecode(data[1]);
                     cr = new NetworkCredential(user, pwd);
-                    // The rebuilt URI drops the user-info part and always uses the http scheme,
-                    // whatever scheme the input had.
-                    uri = string.Format("http://{0}:{1}{2}", oUri.Host, oUri.Port, oUri.PathAndQuery);
+                    // The rebuilt URI drops the user-info part and keeps the input's scheme.
+                    uri = string.Format("{0}://{1}:{2}{3}", oUri.Scheme, oUri.Host, oUri.Port, oUri.PathAndQuery);
                 }
 
                 var myHandler = new HttpClientHandler
@@ -120,7 +119,7 @@ namespace ZalneTo
                 string user = HttpUtility.UrlDecode(data[0]);
                 string pwd = HttpUtility.UrlDecode(data[1]);
                 cr = new NetworkCredential(user, pwd);
-                uri = string.Format("http://{0}:{1}{2}", oUri.Host, oUri.Port, oUri.PathAndQuery);
+                uri = string.Format("{0}://{1}:{2}{3}", oUri.Scheme, oUri.Host, oUri.Port, oUri.PathAndQuery);
             }
 
             var request = (HttpWebRequest)WebRequest.Create(uri);
