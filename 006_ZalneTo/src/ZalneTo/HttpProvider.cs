@@ -69,12 +69,12 @@ namespace ZalneTo
                 var oUri = new Uri(uri);
 
                 // Credentials in the URI are split on the first colon; a user-info part without a
-                // colon makes data[1] throw.
+                // colon is a user with an empty password.
                 if (!string.IsNullOrEmpty(oUri.UserInfo))
                 {
                     var data = oUri.UserInfo.Split(':');
                     string user = HttpUtility.UrlDecode(data[0]);
-                    string pwd = HttpUtility.UrlDecode(data[1]);
+                    string pwd = data.Length > 1 ? HttpUtility.UrlDecode(data[1]) : "";
                     cr = new NetworkCredential(user, pwd);
                     // The rebuilt URI drops the user-info part and keeps the input's scheme.
                     uri = string.Format("{0}://{1}:{2}{3}", oUri.Scheme, oUri.Host, oUri.Port, oUri.PathAndQuery);
@@ -117,7 +117,7 @@ namespace ZalneTo
             {
                 var data = oUri.UserInfo.Split(':');
                 string user = HttpUtility.UrlDecode(data[0]);
-                string pwd = HttpUtility.UrlDecode(data[1]);
+                string pwd = data.Length > 1 ? HttpUtility.UrlDecode(data[1]) : "";
                 cr = new NetworkCredential(user, pwd);
                 uri = string.Format("{0}://{1}:{2}{3}", oUri.Scheme, oUri.Host, oUri.Port, oUri.PathAndQuery);
             }
