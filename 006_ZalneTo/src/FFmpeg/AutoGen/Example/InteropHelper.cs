@@ -28,12 +28,11 @@ namespace FFmpeg.AutoGen.Example
                 case PlatformID.Unix:
                 case PlatformID.MacOSX:
                     string currentValue = Environment.GetEnvironmentVariable(LD_LIBRARY_PATH);
-                    // The variable is appended to only when it already has a value. When it is
-                    // unset or blank it is left untouched, and a path already contained as a
-                    // substring is not added twice.
-                    if (string.IsNullOrWhiteSpace(currentValue) == false && currentValue.Contains(path) == false)
+                    // An unset or blank variable is set to the path; otherwise the path is
+                    // appended, unless it is already contained as a substring.
+                    if (string.IsNullOrWhiteSpace(currentValue) || currentValue.Contains(path) == false)
                     {
-                        string newValue = currentValue + System.IO.Path.PathSeparator + path;
+                        string newValue = string.IsNullOrWhiteSpace(currentValue) ? path : currentValue + System.IO.Path.PathSeparator + path;
                         Environment.SetEnvironmentVariable(LD_LIBRARY_PATH, newValue);
                     }
                     break;
