@@ -104,16 +104,14 @@ namespace ZalneTo
         private void IdleLoader(int idleTimeMs = -1)
         {
             // Sleeps in slices of at most 100 ms so termination is noticed quickly; e.g. 300 ms
-            // gives sleeps of 100, 100, 100 and a final 1.
+            // gives sleeps of 100, 100 and 100, and the default a single SleepTick.
             int i = idleTimeMs < 0 ? SleepTick : idleTimeMs;
             while (i > 0 && !IsTerminated)
             {
+                Thread.Sleep(Math.Min(i, 100));
                 i -= 100;
-                Thread.Sleep(Math.Max(Math.Min(i, 100), 1));
             }
-            // With the default -1 argument this adds (ulong)-1, wrapping the idle total to a very
-            // large value.
-            _idleTimeMs += (ulong)idleTimeMs;
+            _idleTimeMs += (ulong)(idleTimeMs < 0 ? SleepTick : idleTimeMs);
         }
 
         protected override void Go()
