@@ -19,8 +19,7 @@ namespace ZalneTo
 			_min = 9999999999999999;
 			_max = 0;
 			_avg = 0;
-			// Starts at 1, so the mean divides by one more than the number of Stop calls.
-			_count = 1;
+			_count = 0;
 			_previous = 0;
 			_timer = new HrTimer();
 			_timer.Start();
@@ -48,7 +47,7 @@ namespace ZalneTo
 
         public void Log()
 		{   // for debug output
-			LogSender._Log("I MEASURE2001 Periods for {0}: min {1} / max {2} / avg {3}", _name, _min, _max, _avg/_count);
+			LogSender._Log("I MEASURE2001 Periods for {0}: min {1} / max {2} / avg {3}", _name, _min, _max, _avg/System.Math.Max(_count, 1));
 		}
 	}
 
