@@ -179,9 +179,8 @@ namespace ZalneTo
                     ["channel"] = _uid
                 }.ToString();
                 var myBytes = Encoding.UTF8.GetBytes(json);
-                // Length is the character count of the JSON text; it equals the byte count only
-                // while the text is ASCII.
-                control.length = (uint)json.Length;
+                // Length is the byte count of the UTF-8 JSON sent.
+                control.length = (uint)myBytes.Length;
                 tag.control = control;
                 tag.type = TagType.CONTROL;
 

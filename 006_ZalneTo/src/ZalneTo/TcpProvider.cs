@@ -82,9 +82,8 @@ namespace ZalneTo
            var jsondata = new JObject { ["k_token"] = _token, ["start"] = tsFrom < 0 ? (JToken) "live" : tsFrom };
            var cname = jsondata.ToString();
            var name = Encoding.UTF8.GetBytes(cname);
-           // The length is counted in characters, while the payload sent is counted in UTF-8
-           // bytes.
-           con.length = (uint)cname.Length;
+           // The length is that of the UTF-8 payload sent.
+           con.length = (uint)name.Length;
            tag.control = con;
            tag.type = TagType.CONTROL;
            using (var memoryStream = new MemoryStream())
