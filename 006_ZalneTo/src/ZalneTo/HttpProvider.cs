@@ -221,6 +221,9 @@ namespace ZalneTo
                 // Stop is skipped when the timeout throws, so a failed read is not recorded in the
                 // measure.
                 _getMeasure.Stop();
+                // On terminate the pending read is left to Close instead of waiting for its data.
+                if (TerminateEvent.WaitOne(0))
+                    break;
                 int readed = _stream.EndRead(result);
                 retSize += readed;
                 if (readed > 0)

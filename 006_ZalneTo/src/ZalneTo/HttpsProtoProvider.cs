@@ -256,6 +256,9 @@ namespace ZalneTo
                 {
                     throw new CoreException("E TCP0107 Unable to feed data from stream - read timeout");
                 }
+                // On terminate the pending read is left to Close instead of waiting for its data.
+                if (TerminateEvent.WaitOne(0))
+                    break;
 
                 int readed = _stream.EndRead(result);
                 retSize += readed;

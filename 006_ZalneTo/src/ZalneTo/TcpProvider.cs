@@ -134,13 +134,14 @@ namespace ZalneTo
 			while ((readSize < size) && IsValid())
 			{
 				var ar = _stream.BeginRead(buff, readSize, size - readSize, null, null);
-				// Waking on the terminate event leaves the read pending, and EndRead below still
-				// waits for it to finish.
 				var waitResult = WaitHandle.WaitAny(new WaitHandle[] { ar.AsyncWaitHandle, TerminateEvent }, TcpProviderReadTimeoutMs);
 				if (waitResult == WaitHandle.WaitTimeout)
 				{
 					throw new CoreException($"E TCP0107 Unable to feed data from stream - read timeout");
 				}
+				// On terminate the pending read is left to Close instead of waiting for its data.
+				if (TerminateEvent.WaitOne(0))
+					break;
 				var rsize = _stream.EndRead(ar);
 				if (rsize == 0)
 				{
