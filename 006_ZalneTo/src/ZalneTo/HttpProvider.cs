@@ -237,8 +237,8 @@ namespace ZalneTo
                 throw new CoreException("E HTTP0101 Unable to feed data from invalid stream");
             }
 
-            // Adds only the time since the last non-empty read, not the whole call duration.
-            _readTimeConsumedMs += (ulong)(DateTime.Now - lastDataRead).TotalMilliseconds;
+            // Adds the whole call duration, the time spent waiting on the network.
+            _readTimeConsumedMs += (ulong)(DateTime.Now - startAt).TotalMilliseconds;
             return retSize;
         }
 
